@@ -1,0 +1,55 @@
+using System;
+using System.Threading;
+using System.ServiceProcess;
+using DataMigration.Utilities;
+using System.Diagnostics;
+using System.Reflection;
+
+namespace dmService
+{
+    static class Program
+    {
+        /// <summary>
+        /// The mutex is held in a static field for the whole process so it stays owned; the named
+        /// "Global\" prefix makes the single-instance check span all sessions.
+        /// </summary>
+        static Mutex mutex = null;
+        static ServiceMain s;
+        static Semaphore exitSem = new Semaphore(0, 1);
+        
+
+        static void Main()
+        {
+            bool createNew;
+            // Start to protect from started more than once.
+             mutex = new System.Threading.Mutex(true, @"Global\com.evritra.datamigration.dmservice.runonce", out createNew);
+             // Another instance already owns the mutex, so this process exits before logging or
+             // starting anything.
+             if (!createNew) return;
+
+            // Start the logger.
+            LogHelper.InitiateLogger(LogHelper.Logger, "MaService");
+            FileVersionInfo ai = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+            string str = ai.FileVersion;
+            LogHelper.Logger.Trace(@"AppVersion:{0}", str);
+
+            // Start the service main .
+            s = new ServiceMain();
+            // For running in developer mode.
+            if (Environment.UserInteractive)
+            {
+                s.Start();
+                // Interactive runs block here until the semaphore is released; its maximum count
+                // of one allows a single release.
+                exitSem.WaitOne();
+                s.Stop();
+            }
+            else
+            {
+                // Only reached under the service control manager, which then drives start and
+                // stop.
+                ServiceBase.Run(new ServiceBase[] { s });
+            }
+        }
+    }
+}
