@@ -12,7 +12,6 @@ using DataMigration.Utilities;
 using DataMigration.Utilities.Helper;
 using DataMigration.Utilities.Helper.QualityStatistics;
 using DataMigration.ViewModel;
-using DropboxHelper;
 using MigrationTool.Discovery.Discovery;
 using MigrationTool.Transfer.Core;
 using MigrationTool.Transfer.Helper;
@@ -200,7 +199,10 @@ namespace dmService
                         break;
                     }
                 case TransDataType.SERVICECOMMUNICATION_PIPE_START:
-                    Start();
+                    // The pipe that carried this message already runs: a second server of the same
+                    // name cannot be created and would end the service.
+                    if (namedPipeServerPort == null)
+                        Start();
                     break;
                 case TransDataType.INITIALIZE_SELECTED_SIDE:
                     MIGRATE_MODE mode = MIGRATE_MODE.kMigrateModeRestore;
@@ -335,11 +337,11 @@ namespace dmService
                     }
                     else if (args.ToString() == "DropboxFeedbackSelectionPage_Show")
                     {
-                        Page_NewPCDropboxGuide.Instance.ShowPage();
+                        Page_NewPCDropboxFeedbackSelection.Instance.ShowPage();
                     }
                     else if (args.ToString() == "DropboxFeedbackSelectionPage_Hide")
                     {
-                        Page_NewPCDropboxGuide.Instance.HidePage();
+                        Page_NewPCDropboxFeedbackSelection.Instance.HidePage();
                     }
                     break;
                 case TransDataType.CLICK_CHOOSEFILE_FINISH:

@@ -746,9 +746,9 @@ namespace DataMigration.Model
             // unset.
             if (categoryInfo.ID == id)
             {
-                foreach (var file in categoryInfo.FileList)
+                foreach (var topFile in categoryInfo.FileList)
                 {
-                    file.Checked = isChecked;
+                    topFile.Checked = isChecked;
                 }
 
                 return;
@@ -787,9 +787,9 @@ namespace DataMigration.Model
                 {
                     FileCategoryInfo categoryInfo = GetCategoryInfoByType(type);
 
-                    // A missing category or list stops the loop, so the system folders after it in
-                    // the array are not processed.
-                    if (categoryInfo == null || categoryInfo.FileList == null) return;
+                    // A category that was not captured is skipped; the system folders after it in
+                    // the array are still processed.
+                    if (categoryInfo == null || categoryInfo.FileList == null) continue;
                     if (PublicData.Instance.SystemFolderFilesChosenInFastMigration)
                     {
                         foreach (var child in categoryInfo.FileList)

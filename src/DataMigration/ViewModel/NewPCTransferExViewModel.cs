@@ -4,6 +4,7 @@ namespace DataMigration.ViewModel
     using DataMigration.Model.CmdParam;
     using dmService.helper;
     using dmService.Model;
+    using dmService;
     using DataMigration.Utilities.Helper;
     using DataMigration.Utilities;
     using GalaSoft.MvvmLight.Command;
@@ -12,7 +13,6 @@ namespace DataMigration.ViewModel
     using DMigration.NamedPipeProtocol;
     using MigrationTool.Transfer.Core;
     using MigrationTool.Transfer.Download;
-    using MigrationTool.Transfer.Channels.UnsecureProtocol;
     using MigrationTool.Transfer.Services;
     using MigrationTool.Transfer.Helper;
     using MigrationTool.Transfer.Safe;
@@ -485,7 +485,7 @@ namespace DataMigration.ViewModel
                 }
                 try
                 {
-                    Directory.Delete(Path.Combine(PublicData.Instance.ApplyFilePath, "Settings"), true);
+                    Directory.Delete(Path.Combine(PublicData.Instance.ApplyFilePath, "settings"), true);
                 }
                 catch
                 {

@@ -24,7 +24,6 @@ using MigrationTool.Transfer.Servlets;
 using System.ComponentModel;
 using System.Threading;
 using ApMigrationUtil;
-using ApMigrationUtil.RecentDocuments;
 using StructureData;
 
 

@@ -253,7 +253,7 @@ namespace DataMigration.ViewModel.Module
         {
             try
             {
-                string directory = Path.Combine(PublicData.Instance.ApplyFilePath, "Settings");
+                string directory = Path.Combine(PublicData.Instance.ApplyFilePath, "settings");
                 if (Directory.Exists(directory))
                 {
                     if (!m_IsSetupEvent)

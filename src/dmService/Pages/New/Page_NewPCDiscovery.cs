@@ -11,7 +11,6 @@ using DataMigration.Utilities;
 using DataMigration.Utilities.Helper;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
-using Evritra.MigrationAssistant.DMigrator;
 using MigrationTool.Discovery.Discovery;
 using MigrationTool.Transfer.Core;
 

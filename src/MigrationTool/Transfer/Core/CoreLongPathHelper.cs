@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+
+namespace MigrationTool.Transfer.Core
+{
+    /// <summary>
+    /// File operations of the transfer.
+    /// </summary>
+    public class CoreLongPathHelper
+    {
+        private static readonly CoreLongPathHelper instance = new CoreLongPathHelper();
+
+        public static CoreLongPathHelper Instance
+        {
+            get { return instance; }
+        }
+
+        /// <summary>
+        /// True when another process holds the file open exclusively.
+        /// </summary>
+        public static bool IsFileOccupied(string path)
+        {
+            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+        }
+
+        public bool FileExists(string path)
+        {
+            return File.Exists(path);
+        }
+
+        public void CopyTheFile(string source, string destination)
+        {
+            File.Copy(source, destination, true);
+        }
+
+        public void CreateTheDirectory(string path)
+        {
+            Directory.CreateDirectory(path);
+        }
+
+        public void DelectDir(string path)
+        {
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
+        }
+
+        public void DeleteTheFile(string path)
+        {
+            File.Delete(path);
+        }
+
+        /// <summary>
+        /// Deletes everything inside the folder and keeps the folder.
+        /// </summary>
+        public void ClearDirectory(string path)
+        {
+            var directory = new DirectoryInfo(path);
+            if (!directory.Exists)
+                return;
+            foreach (var file in directory.GetFiles())
+                file.Delete();
+            foreach (var subDirectory in directory.GetDirectories())
+                subDirectory.Delete(true);
+        }
+
+        public string GetDirectoryName(string path)
+        {
+            return Path.GetDirectoryName(path);
+        }
+    }
+
+    public class CoreLongPathFileInfo
+    {
+        public CoreLongPathFileInfo(string path)
+        {
+            Length = new FileInfo(path).Length;
+        }
+
+        public long Length { get; private set; }
+    }
+}

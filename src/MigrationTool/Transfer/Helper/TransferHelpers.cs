@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using MigrationTool.Transfer.Core;
+using MigrationTool.Transfer.Services;
+
+namespace MigrationTool.Transfer.Helper
+{
+    public static class StringConverterToCoreItemInfo
+    {
+        /// <summary>
+        /// Items for the given files; null when there are none.
+        /// </summary>
+        public static IEnumerable<CoreItemInfo> ConverterToCoreItemInfo(string[] files, CoreItemInfo parent)
+        {
+            throw new NotImplementedException("Old PC ready and pairing: capture, search with the pin, connect with the key, PC info, disconnect");
+        }
+    }
+
+    /// <summary>
+    /// Recovery of a stored session on the new PC.
+    /// </summary>
+    public class RecoverSessionHelper
+    {
+        private const string RecoverIssue = "Resume an interrupted transfer from its backup session";
+        private static readonly RecoverSessionHelper instance = new RecoverSessionHelper();
+
+        public static RecoverSessionHelper Instance
+        {
+            get { return instance; }
+        }
+
+        public IEnumerable<CoreItemInfo> CoreItemInfoList { get; private set; }
+
+        public void ToCoreItemInfo(CoreContext context, Dictionary<string, List<ItemContent>> itemListGroup)
+        {
+            throw new NotImplementedException(RecoverIssue);
+        }
+
+        public List<StructureData.TemporarySessionParam> GetCategoryTopItemInfo()
+        {
+            throw new NotImplementedException(RecoverIssue);
+        }
+
+        public void OnRemoteReadyForRecoverSession(CoreContext context, Dictionary<string, string> correlation)
+        {
+            throw new NotImplementedException(RecoverIssue);
+        }
+    }
+
+    /// <summary>
+    /// In-memory compression buffers of the old PC.
+    /// </summary>
+    public class MemoryStreamBufferHelper
+    {
+        private static readonly MemoryStreamBufferHelper instance = new MemoryStreamBufferHelper();
+
+        public static MemoryStreamBufferHelper Instance
+        {
+            get { return instance; }
+        }
+
+        public void RemoveBuffer(string id)
+        {
+            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+        }
+    }
+}
