@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace dmService.Tests
 {
     /// <summary>
@@ -31,7 +33,17 @@ namespace dmService.Tests
                 Directory.Delete(DataDir, true);
             var service = new ServiceProcess();
             service.Process = StartMono("mono-service", StartArguments + ServiceExe);
-            WaitUntil(() => File.Exists(LogFile) && Log().Contains("listens"), 20000, "the service did not start");
+            try
+            {
+                WaitUntil(() => service.Process.HasExited || File.Exists(LogFile) && Log().Contains("listens"), 20000, "the service did not start");
+                if (service.Process.HasExited)
+                    throw new InvalidOperationException("the service exited: " + service.Process.StandardOutput.ReadToEnd());
+            }
+            catch
+            {
+                service.Dispose();
+                throw;
+            }
             return service;
         }
 

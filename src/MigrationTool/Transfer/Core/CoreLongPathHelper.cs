@@ -28,8 +28,12 @@ namespace MigrationTool.Transfer.Core
             return File.Exists(path);
         }
 
+        /// <summary>
+        /// Copies the file, making the destination's folder when it is missing.
+        /// </summary>
         public void CopyTheFile(string source, string destination)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(destination));
             File.Copy(source, destination, true);
         }
 
