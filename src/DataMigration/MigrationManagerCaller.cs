@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using DMigration.NamedPipeProtocol;
 
 namespace DataMigration
@@ -23,7 +25,8 @@ namespace DataMigration
 
         private static readonly MigrationManagerCaller instance = new MigrationManagerCaller();
 
-        private dmService.MigrationManager m_Engine;
+        private readonly dmService.MigrationManager m_Engine = new dmService.MigrationManager();
+        private volatile bool m_Aborted;
 
         public static MigrationManagerCaller Instance()
         {
@@ -41,18 +44,38 @@ namespace DataMigration
         /// </summary>
         public void Init(string key)
         {
-            m_Engine = new dmService.MigrationManager();
             m_Engine.Init(key);
         }
 
+        /// <summary>
+        /// Captures the modules into path on a thread of its own; each module reports Running, then
+        /// module "0" reports Finished (or Failed), with nUserData echoed.
+        /// </summary>
         public void Capture(string path, List<MigrationManager.MigrationType> types, int nUserData)
         {
-            throw new NotImplementedException("Old PC ready and pairing: capture, search with the pin, connect with the key, PC info, disconnect");
+            m_Aborted = false;
+            ThreadPool.QueueUserWorkItem(state => CaptureModules(path, types.Select(type => type.ToString()), nUserData));
         }
 
         public void CaptureSync(string path, List<SettingsType> types, int nUserData)
         {
-            throw new NotImplementedException("Old PC ready and pairing: capture, search with the pin, connect with the key, PC info, disconnect");
+            m_Aborted = false;
+            CaptureModules(path, types.Select(type => type.ToString()), nUserData);
+        }
+
+        private void CaptureModules(string path, IEnumerable<string> modules, int nUserData)
+        {
+            try
+            {
+                foreach (var module in modules)
+                    StatusChanged?.Invoke(module, MigrationStatus.Running, 0, string.Empty, nUserData);
+                m_Engine.Capture(path);
+                StatusChanged?.Invoke("0", m_Aborted ? MigrationStatus.Failed : MigrationStatus.Finished, 0, string.Empty, nUserData);
+            }
+            catch (Exception ex)
+            {
+                StatusChanged?.Invoke("0", MigrationStatus.Failed, ex.HResult, ex.Message, nUserData);
+            }
         }
 
         public void Apply(string directory, List<SettingsType> settings)
@@ -60,9 +83,12 @@ namespace DataMigration
             throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
         }
 
+        /// <summary>
+        /// A running capture ends as failed.
+        /// </summary>
         public void Abort()
         {
-            throw new NotImplementedException("Old PC ready and pairing: capture, search with the pin, connect with the key, PC info, disconnect");
+            m_Aborted = true;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -107,14 +108,20 @@ namespace dmService.Tests
     /// <summary>
     /// The desktop-app stand-in: sends lines to the service and collects what the service sends.
     /// </summary>
-    internal sealed class AppClient : IDisposable
+    internal class AppClient : IDisposable
     {
         private readonly Process process;
         private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+        private readonly List<string> backlog = new List<string>();
 
-        public AppClient(string exe = null)
+        public AppClient()
+            : this(ServiceProcess.StartMono("mono", ServiceProcess.AppExe + " --linger 3600"))
         {
-            process = ServiceProcess.StartMono("mono", (exe ?? ServiceProcess.AppExe) + " --linger 3600");
+        }
+
+        protected AppClient(Process process)
+        {
+            this.process = process;
             process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.BeginOutputReadLine();
         }
@@ -131,26 +138,109 @@ namespace dmService.Tests
         }
 
         /// <summary>
-        /// The next line the app prints that starts with the given message name, e.g. "RESPONSE_PC_INFO".
-        /// Returns its payload.
+        /// The payload of the next message with this name (e.g. "RESPONSE_PC_INFO") that the app
+        /// printed; messages of other names stay for later calls.
         /// </summary>
         public string WaitFor(string messageName, int milliseconds = 15000)
         {
-            string line;
             var watch = Stopwatch.StartNew();
-            while (lines.TryTake(out line, Math.Max(0, milliseconds - (int)watch.ElapsedMilliseconds)))
+            while (true)
             {
-                var parts = line.Split(new[] { ' ' }, 3);
-                if (parts.Length > 1 && parts[1] == messageName || parts[0] == messageName)
-                    return parts.Length > 2 ? parts[2] : "";
+                foreach (var line in backlog)
+                {
+                    var parts = line.Split(new[] { ' ' }, 3);
+                    if (parts.Length > 1 && parts[1] == messageName)
+                    {
+                        backlog.Remove(line);
+                        return parts.Length > 2 ? parts[2] : "";
+                    }
+                }
+                string next;
+                if (!lines.TryTake(out next, Math.Max(0, milliseconds - (int)watch.ElapsedMilliseconds)))
+                    throw new TimeoutException("no " + messageName + " from the service");
+                backlog.Add(next);
             }
-            throw new TimeoutException("no " + messageName + " from the service");
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (!process.HasExited)
                 process.Kill();
+        }
+    }
+
+    /// <summary>
+    /// One PC of two on this machine (DESIGN.md): a service and its app stand-in in a mount namespace
+    /// of their own, with their own HOME and /tmp; the service's data folder is Data.
+    /// </summary>
+    internal sealed class PeerPc : AppClient
+    {
+        private PeerPc(Process process, string root)
+            : base(process)
+        {
+            Root = root;
+        }
+
+        public string Root { get; private set; }
+
+        public string Home
+        {
+            get { return Path.Combine(Root, "home"); }
+        }
+
+        public string DataDir
+        {
+            get { return Path.Combine(Root, "data", "MigrationAssistant"); }
+        }
+
+        public string Log()
+        {
+            string log = Path.Combine(DataDir, "Logs", "MaService.log");
+            if (!File.Exists(log))
+                return "";
+            using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                return new StreamReader(stream).ReadToEnd();
+        }
+
+        /// <summary>
+        /// Starts the PC; prepare lets the test fill its HOME first. When its app ends (stdin
+        /// closed), the service is stopped.
+        /// </summary>
+        public static PeerPc Start(string name, Action<string> prepare = null)
+        {
+            string root = Path.Combine("/var/tmp/dmService-tests", name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "home"));
+            Directory.CreateDirectory(Path.Combine(root, "data"));
+            if (prepare != null)
+                prepare(Path.Combine(root, "home"));
+            string script = "mount -t tmpfs tmpfs /tmp && mkdir -p /usr/share/Evritra && mount --bind " + root + "/data /usr/share/Evritra"
+                + " && export HOME=" + root + "/home MONO_IOMAP=all && mono-service " + ServiceProcess.StartArguments + ServiceProcess.ServiceExe
+                + " >/dev/null 2>&1 & svc=$!; for i in $(seq 100); do [ -S /tmp/CoreFxPipe_evritra.dmigration ] && break; sleep 0.1; done;"
+                + " mono " + ServiceProcess.AppExe + " --linger 1; sleep 2; kill -TERM $svc; wait";
+            var process = Process.Start(new ProcessStartInfo("unshare", "-m --propagation private sh -c \"" + script + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            return new PeerPc(process, root);
+        }
+
+        /// <summary>
+        /// The app goes away: its stdin ends, it closes the pipe, then the service is stopped.
+        /// </summary>
+        public void Quit()
+        {
+            Process.StandardInput.Close();
+            Process.WaitForExit(20000);
+        }
+
+        public override void Dispose()
+        {
+            if (!Process.HasExited)
+                Quit();
+            base.Dispose();
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using DataMigration.Model;
+using DataMigration.Utilities;
 using DMigration.NamedPipeProtocol;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
@@ -13,18 +13,16 @@ namespace DataMigration.ViewModel
 {
     /// <summary>
     /// Base of the new-PC and old-PC view models: owns the connection to the peer and forwards the
-    /// context's events to the virtual hooks.
+    /// current context's events to the virtual hooks.
     /// </summary>
     public class TransferViewModel : ViewModelBase
     {
-        private const string PairingIssue = "Old PC ready and pairing: capture, search with the pin, connect with the key, PC info, disconnect";
-
         protected CoreSharable m_Sharable;
         protected CoreContext m_CurrentContext;
         private CoreContextStatus m_ContextStatus;
         private DeviceInfo m_TargetDevice;
         private PageProgressStatus m_PageProgress;
-        private readonly ObservableCollection<CommandInfo> m_AllInteractionInfo = new ObservableCollection<CommandInfo>();
+        private readonly List<CommandInfo> m_AllInteractionInfo = new List<CommandInfo>();
 
         protected TransferViewModel(IMessenger messenger)
             : base(messenger)
@@ -35,7 +33,25 @@ namespace DataMigration.ViewModel
         public CoreContext CurrentContext
         {
             get { return m_CurrentContext; }
-            protected set { throw new NotImplementedException(PairingIssue); }
+            protected set
+            {
+                var old = m_CurrentContext;
+                if (old == value)
+                    return;
+                if (old != null)
+                {
+                    old.ContextStatusChanged -= OnContextStatusChanged;
+                    old.ItemListReceived -= OnItemListReceived;
+                    old.CmdReceived -= OnCmdReceived;
+                }
+                m_CurrentContext = value;
+                if (value != null)
+                {
+                    value.ContextStatusChanged += OnContextStatusChanged;
+                    value.ItemListReceived += OnItemListReceived;
+                    value.CmdReceived += OnCmdReceived;
+                }
+            }
         }
 
         public CoreContextStatus ContextStatus
@@ -68,21 +84,39 @@ namespace DataMigration.ViewModel
             }
         }
 
-        public ObservableCollection<CommandInfo> AllInteractionInfo
+        /// <summary>
+        /// The commands the peer sent, oldest first (a copy).
+        /// </summary>
+        public List<CommandInfo> AllInteractionInfo
         {
-            get { return m_AllInteractionInfo; }
+            get
+            {
+                lock (m_AllInteractionInfo)
+                    return new List<CommandInfo>(m_AllInteractionInfo);
+            }
         }
 
         public RelayCommand ResetCommand { get; private set; }
 
+        /// <summary>
+        /// Back to no peer: the connection ends and the interaction list is emptied.
+        /// </summary>
         private void Reset()
         {
-            throw new NotImplementedException(PairingIssue);
+            Disconnect();
+            lock (m_AllInteractionInfo)
+                m_AllInteractionInfo.Clear();
+            TargetDevice = null;
+            ContextStatus = CoreContextStatus.Unknown;
         }
 
         protected void Setup()
         {
-            throw new NotImplementedException(PairingIssue);
+            if (m_Sharable != null)
+                return;
+            m_Sharable = new CoreSharable();
+            m_Sharable.PeerRequested += OnPeerRequested;
+            m_Sharable.ConnectFailed += OnConnectFailed;
         }
 
         protected void Disconnect()
@@ -94,25 +128,55 @@ namespace DataMigration.ViewModel
 
         protected void SendCmd(int cmd, string param)
         {
-            throw new NotImplementedException(PairingIssue);
+            var context = CurrentContext;
+            if (context == null)
+            {
+                LogHelper.LogError("No peer: command {0} not sent", (TransferCmd)cmd);
+                return;
+            }
+            context.SendCmd(cmd, param);
         }
 
         protected void SendFile(List<CoreItemInfo> items, string sessionId)
         {
-            throw new NotImplementedException(PairingIssue);
+            var context = CurrentContext;
+            if (context != null)
+                context.SendItems(items, sessionId);
         }
 
         protected void AddInteractionInfo(CommandInfo info)
         {
-            throw new NotImplementedException(PairingIssue);
+            lock (m_AllInteractionInfo)
+                m_AllInteractionInfo.Add(info);
+            RaisePropertyChanged("AllInteractionInfo");
         }
 
         protected virtual void OnPeerRequested(CoreContext context)
         {
         }
 
+        /// <summary>
+        /// The current context's status becomes ContextStatus; a context that has ended is let go,
+        /// so that a new peer can be served.
+        /// </summary>
         protected virtual void OnContextStatusChanged(CoreContext context, CoreContextStatus status)
         {
+            if (context != CurrentContext)
+                return;
+            switch (status)
+            {
+                case CoreContextStatus.Disconnected:
+                case CoreContextStatus.ManuallyDisconnected:
+                case CoreContextStatus.Canceled:
+                case CoreContextStatus.Rejected:
+                case CoreContextStatus.PortNotFound:
+                case CoreContextStatus.Failed:
+                case CoreContextStatus.Finished:
+                case CoreContextStatus.Stopped:
+                    CurrentContext = null;
+                    break;
+            }
+            ContextStatus = status;
         }
 
         protected virtual void OnCmdReceived(CoreContext context, string messageid, int cmd, string param)

@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Channels;
 using MigrationTool.Transfer.Download;
+using MigrationTool.Transfer.Helper;
+using MigrationTool.Transfer.Servlets;
+using Newtonsoft.Json.Linq;
+using NLog;
 
 namespace MigrationTool.Transfer.Core
 {
@@ -18,18 +23,39 @@ namespace MigrationTool.Transfer.Core
     }
 
     /// <summary>
-    /// One connection to a peer and the transfers over it.
+    /// One connection to a peer and the transfers over it. A link that drops is recovered: the new PC
+    /// connects again as a recovery and the old PC gives the same context the new channel.
     /// </summary>
     public class CoreContext
     {
-        public CoreContextStatus Status { get; set; }
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private const int RecoverySeconds = 15;
+
+        private bool m_Ended;
+
+        public CoreContext()
+        {
+            IncomingSessionsHelper = new CoreIncomingSessionsHelper();
+            OutGoingSessionHelper = new CoreOutGoingSessionHelper();
+        }
+
+        public CoreContextStatus Status { get; private set; }
         public bool IsRecovery { get; set; }
         public bool IsConnectionInitiator { get; set; }
         public CoreDevice TargetDevice { get; set; }
         public CommandChannel CommandChannel { get; set; }
-        public DownloadManager DownloadManager { get; set; }
-        public CoreIncomingSessionsHelper IncomingSessionsHelper { get; set; }
-        public CoreOutGoingSessionHelper OutGoingSessionHelper { get; set; }
+        public CoreIncomingSessionsHelper IncomingSessionsHelper { get; private set; }
+        public CoreOutGoingSessionHelper OutGoingSessionHelper { get; private set; }
+
+        /// <summary>
+        /// The challenge the connecting peer asked this side to prove the share key over.
+        /// </summary>
+        internal string PeerChallenge { get; set; }
+
+        public DownloadManager DownloadManager
+        {
+            get { return DownloadManager.Instance; }
+        }
 
         public Func<bool> IsCustomizeDelegate { get; set; }
         public Func<bool> IsSystemFolderFilesChosenDelegate { get; set; }
@@ -72,6 +98,216 @@ namespace MigrationTool.Transfer.Core
         {
             throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
         }
+
+        public void SendCmd(int cmd, string param)
+        {
+            Send(new JObject { { "Kind", "cmd" }, { "MessageId", Guid.NewGuid().ToString("N") }, { "Cmd", cmd }, { "Param", param } });
+        }
+
+        /// <summary>
+        /// Sends the items of a new outgoing session.
+        /// </summary>
+        public void SendItems(List<CoreItemInfo> items, string sessionId)
+        {
+            OutGoingSessionHelper.Add(new CoreSession { ID = sessionId, TopItems = items });
+            Send(new JObject { { "Kind", "items" }, { "SessionId", sessionId }, { "Items", CoreItemJson.ToJson(items) } });
+        }
+
+        internal void SetStatus(CoreContextStatus status)
+        {
+            Status = status;
+            Logger.Debug("Context of {0}: {1}", TargetDevice == null ? "?" : TargetDevice.Name, status);
+            ContextStatusChanged?.Invoke(this, status);
+        }
+
+        /// <summary>
+        /// The new PC's side: connects to the old PC and proves the share key; as a recovery it
+        /// keeps the status until the link is back. True when connected.
+        /// </summary>
+        internal bool Connect(bool recovery)
+        {
+            if (!recovery)
+                SetStatus(CoreContextStatus.Connecting);
+            var channel = CommandChannel.Connect(TargetDevice.RemoteAddress, CoreManager.PeerPort, 5000);
+            if (channel == null)
+            {
+                if (!recovery)
+                    End(CoreContextStatus.PortNotFound);
+                return false;
+            }
+            try
+            {
+                var hello = channel.Receive(10000);
+                var myChallenge = SecureStringHelper.NewChallenge();
+                var local = CoreLocalDevice.Instance;
+                channel.Send(new JObject
+                {
+                    { "Kind", "connect" }, { "Recovery", recovery }, { "Challenge", myChallenge },
+                    { "Proof", SecureStringHelper.Proof(CoreManager.Instance.SecureShareKey, (string)hello["Challenge"]) },
+                    { "Device", new JObject { { "ID", local.ID }, { "Name", local.Name }, { "DeviceSN", local.DeviceSN } } }
+                });
+                var answer = channel.Receive(30000);
+                if ((string)answer["Kind"] != "accepted"
+                    || !SecureStringHelper.ProofMatches(CoreManager.Instance.SecureShareKey, myChallenge, (string)answer["Proof"]))
+                {
+                    channel.Close();
+                    if (!recovery)
+                        End((string)answer["Kind"] == "rejected" ? CoreContextStatus.Rejected : CoreContextStatus.Failed);
+                    return false;
+                }
+                IsRecovery = recovery;
+                MessageProcessor.MessageProcessors[TargetDevice.ID] = new MessageProcessor(this);
+                StartChannel(channel);
+                SetStatus(CoreContextStatus.Connected);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, "Connecting to {0} failed", TargetDevice.RemoteAddress);
+                channel.Close();
+                if (!recovery)
+                    End(CoreContextStatus.Failed);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The old PC's side: answers the peer's request and proves the share key back.
+        /// </summary>
+        internal void Accept(bool retry)
+        {
+            m_Ended = false;
+            var channel = CommandChannel;
+            channel.Send(new JObject
+            {
+                { "Kind", "accepted" },
+                { "Proof", SecureStringHelper.Proof(CoreManager.Instance.SecureShareKey, PeerChallenge) }
+            });
+            if (!retry)
+            {
+                MessageProcessor.MessageProcessors[TargetDevice.ID] = new MessageProcessor(this);
+                SetStatus(CoreContextStatus.TargetDeviceReady);
+            }
+            StartChannel(channel);
+            SetStatus(CoreContextStatus.Connected);
+        }
+
+        internal void Reject()
+        {
+            try
+            {
+                CommandChannel.Send(new JObject { { "Kind", "rejected" } });
+            }
+            catch (Exception)
+            {
+            }
+            CommandChannel.Close();
+            End(CoreContextStatus.Rejected);
+        }
+
+        /// <summary>
+        /// Ends the connection on purpose: the peer learns it was disconnected manually.
+        /// </summary>
+        internal void Disconnect()
+        {
+            var channel = CommandChannel;
+            if (channel != null)
+            {
+                m_Ended = true;
+                try
+                {
+                    channel.Send(new JObject { { "Kind", "bye" } });
+                }
+                catch (Exception)
+                {
+                }
+                channel.Close();
+            }
+            End(CoreContextStatus.Disconnected);
+        }
+
+        /// <summary>
+        /// A frame from the peer, handed over by this context's MessageProcessor.
+        /// </summary>
+        internal void OnFrame(JObject header, byte[] data)
+        {
+            switch ((string)header["Kind"])
+            {
+                case "cmd":
+                    CmdReceived?.Invoke(this, (string)header["MessageId"], (int)header["Cmd"], (string)header["Param"]);
+                    break;
+                case "items":
+                    var items = CoreItemJson.FromJson((JArray)header["Items"]);
+                    var sessionId = (string)header["SessionId"];
+                    IncomingSessionsHelper.Add(new CoreSession { ID = sessionId, TopItems = items });
+                    ItemListReceived?.Invoke(this, sessionId, items);
+                    break;
+                case "bye":
+                    m_Ended = true;
+                    CommandChannel.Close();
+                    End(CoreContextStatus.ManuallyDisconnected);
+                    break;
+            }
+        }
+
+        private void Send(JObject frame)
+        {
+            var channel = CommandChannel;
+            if (channel == null)
+            {
+                Logger.Warn("No connection: {0} not sent", frame["Kind"]);
+                return;
+            }
+            try
+            {
+                channel.Send(frame);
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, "Sending {0} failed", frame["Kind"]);
+            }
+        }
+
+        private void StartChannel(CommandChannel channel)
+        {
+            CommandChannel = channel;
+            var deviceId = TargetDevice.ID;
+            channel.StartReading((header, data) =>
+            {
+                MessageProcessor processor;
+                if (channel == CommandChannel && MessageProcessor.MessageProcessors.TryGetValue(deviceId, out processor))
+                    processor.Process(header, data);
+            }, () => OnChannelClosed(channel));
+        }
+
+        /// <summary>
+        /// A link that ends without a goodbye is being lost: the new PC connects again, the old PC
+        /// waits for that; after RecoverySeconds the context is disconnected.
+        /// </summary>
+        private void OnChannelClosed(CommandChannel channel)
+        {
+            if (channel != CommandChannel || m_Ended || Status != CoreContextStatus.Connected)
+                return;
+            SetStatus(CoreContextStatus.LosingConnection);
+            new Thread(() =>
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(RecoverySeconds);
+                while (DateTime.UtcNow < deadline && !m_Ended)
+                {
+                    Thread.Sleep(1000);
+                    if (IsConnectionInitiator ? Connect(true) : CommandChannel != channel)
+                        return;
+                }
+                if (!m_Ended)
+                    End(CoreContextStatus.Disconnected);
+            }) { IsBackground = true }.Start();
+        }
+
+        private void End(CoreContextStatus status)
+        {
+            m_Ended = true;
+            SetStatus(status);
+        }
     }
 
     /// <summary>
@@ -97,9 +333,19 @@ namespace MigrationTool.Transfer.Core
     /// </summary>
     public class CoreIncomingSessionsHelper
     {
+        private readonly Dictionary<string, CoreSession> sessions = new Dictionary<string, CoreSession>();
+
+        public void Add(CoreSession session)
+        {
+            lock (sessions)
+                sessions[session.ID] = session;
+        }
+
         public CoreSession GetSession(string sessionId)
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            CoreSession session;
+            lock (sessions)
+                return sessionId != null && sessions.TryGetValue(sessionId, out session) ? session : null;
         }
     }
 
@@ -108,52 +354,30 @@ namespace MigrationTool.Transfer.Core
     /// </summary>
     public class CoreOutGoingSessionHelper
     {
+        private readonly Dictionary<string, CoreSession> sessions = new Dictionary<string, CoreSession>();
+
+        public void Add(CoreSession session)
+        {
+            lock (sessions)
+                sessions[session.ID] = session;
+        }
+
         public void Reset()
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            lock (sessions)
+                sessions.Clear();
         }
 
         public CoreSession GetSession(string sessionId)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            CoreSession session;
+            lock (sessions)
+                return sessionId != null && sessions.TryGetValue(sessionId, out session) ? session : null;
         }
 
         public CoreCompressionItem GetCompressionItemByID(string id)
         {
             throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
-        }
-    }
-
-    /// <summary>
-    /// Makes and ends the connections to peers.
-    /// </summary>
-    public class CoreSharable
-    {
-        private const string PairingIssue = "Old PC ready and pairing: capture, search with the pin, connect with the key, PC info, disconnect";
-
-        public CoreContext Initialize(CoreDevice device)
-        {
-            throw new NotImplementedException(PairingIssue);
-        }
-
-        public IAsyncResult BeginConnect(CoreContext context, AsyncCallback callback, object state)
-        {
-            throw new NotImplementedException(PairingIssue);
-        }
-
-        public IAsyncResult BeginDisconnect(CoreContext context, AsyncCallback callback, object state)
-        {
-            throw new NotImplementedException(PairingIssue);
-        }
-
-        public IAsyncResult BeginReject(CoreContext context, AsyncCallback callback, object state)
-        {
-            throw new NotImplementedException(PairingIssue);
-        }
-
-        public void AcceptSync(CoreContext context, bool retry)
-        {
-            throw new NotImplementedException(PairingIssue);
         }
     }
 }

@@ -48,15 +48,14 @@ namespace MigrationTool.Transfer.Core
     /// </summary>
     public class CoreItemInfo
     {
+        protected bool? m_Checked = false;
+
         public string ID { get; set; }
         public string Name { get; set; }
         public string FullName { get; set; }
         public string DisplayName { get; set; }
         public CoreItemType Type { get; set; }
         public long Length { get; set; }
-        public bool? Checked { get; set; }
-        public long SelectedLength { get; set; }
-        public int SelectedCount { get; set; }
         public int SubFolderCount { get; set; }
         public CoreCategoryType Category { get; set; }
         public CoreItemStatus Status { get; set; }
@@ -64,14 +63,38 @@ namespace MigrationTool.Transfer.Core
         public CoreTransferErrorType TransferError { get; set; }
         public CoreItemInfo Parent { get; set; }
 
+        /// <summary>
+        /// Selected (true), not selected (false) or, for a folder, partly selected (null).
+        /// </summary>
+        public virtual bool? Checked
+        {
+            get { return m_Checked; }
+            set { m_Checked = value; }
+        }
+
+        public virtual long SelectedLength
+        {
+            get { return Checked == true ? Length : 0; }
+        }
+
+        public virtual int SelectedCount
+        {
+            get { return Checked == true ? 1 : 0; }
+        }
+
         public CoreItemInfo Root
         {
             get { return Parent == null ? this : Parent.Root; }
         }
 
+        /// <summary>
+        /// A copy that holds only the selected part, under the given parent.
+        /// </summary>
         public virtual CoreItemInfo Clone(CoreItemInfo parent)
         {
-            throw new NotImplementedException("Old PC ready and pairing: capture, search with the pin, connect with the key, PC info, disconnect");
+            var copy = (CoreItemInfo)MemberwiseClone();
+            copy.Parent = parent;
+            return copy;
         }
 
         public virtual bool IsAllSuccessful()
@@ -90,10 +113,65 @@ namespace MigrationTool.Transfer.Core
         public DateTime LastWriteTime { get; set; }
     }
 
+    /// <summary>
+    /// A folder: its selection is that of its children.
+    /// </summary>
     public class CoreDirectoryInfo : CoreItemInfo
     {
         public IEnumerable<CoreItemInfo> Children { get; set; }
         public long FileCount { get; set; }
         public DateTime LastWriteTime { get; set; }
+
+        public override bool? Checked
+        {
+            get
+            {
+                if (Children == null || !Children.Any())
+                    return m_Checked;
+                bool? first = Children.First().Checked;
+                return Children.All(child => child.Checked == first) ? first : null;
+            }
+            set
+            {
+                m_Checked = value;
+                if (value != null && Children != null)
+                {
+                    foreach (var child in Children)
+                        child.Checked = value;
+                }
+            }
+        }
+
+        public override long SelectedLength
+        {
+            get { return Children == null ? 0 : Children.Sum(child => child.SelectedLength); }
+        }
+
+        public override int SelectedCount
+        {
+            get { return Children == null ? 0 : Children.Sum(child => child.SelectedCount); }
+        }
+
+        public override CoreItemInfo Clone(CoreItemInfo parent)
+        {
+            var copy = (CoreDirectoryInfo)base.Clone(parent);
+            if (Children != null)
+            {
+                copy.Children = Children.Where(child => child.Checked != false).Select(child => child.Clone(copy)).ToList();
+                copy.Length = copy.Children.Sum(child => child.Length);
+                copy.FileCount = copy.Children.Sum(child => child is CoreDirectoryInfo ? ((CoreDirectoryInfo)child).FileCount : 1);
+            }
+            return copy;
+        }
+
+        public override bool IsAllSuccessful()
+        {
+            return Children == null || !Children.Any() ? base.IsAllSuccessful() : Children.All(child => child.IsAllSuccessful());
+        }
+
+        public override long GetNoneTransferedItemSize()
+        {
+            return Children == null ? base.GetNoneTransferedItemSize() : Children.Sum(child => child.GetNoneTransferedItemSize());
+        }
     }
 }

@@ -77,7 +77,7 @@ namespace dmService.Pages.New
 
         public void Scan()
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModelLocator.NewPCTransferEx.ScanCommand.Execute(null);
         }
     }
 }
