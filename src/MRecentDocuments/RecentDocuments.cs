@@ -38,9 +38,19 @@ namespace MRecentDocuments
             Interlocked.Increment(ref s_ScanRound);
         }
 
+        /// <summary>
+        /// Selects the files written within the window (in folders too); the other files stay as they are.
+        /// </summary>
         public static void CheckRecentFiles(IEnumerable<CoreItemInfo> items, TimeSpan window)
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            foreach (var item in items)
+            {
+                var directory = item as CoreDirectoryInfo;
+                if (directory != null)
+                    CheckRecentFiles(directory.Children, window);
+                else if (DateTime.Now - ((CoreFileInfo)item).LastWriteTime <= window)
+                    item.Checked = true;
+            }
         }
 
         /// <summary>

@@ -46,6 +46,15 @@ namespace dmService.Tests
         }
 
         [Fact]
+        public void ChooseFinishSetsCustomMigration()
+        {
+            PublicData.Instance.IsCustomizeMigration = false;
+            Dispatch(TransDataType.CLICK_CHOOSEFILE_FINISH, "");
+            Assert.True(PublicData.Instance.IsCustomizeMigration);
+            Assert.True(PublicData.Instance.FilesChosenInCustomMigration);
+        }
+
+        [Fact]
         public void KeysAreKeptAsReadOnlySecureStrings()
         {
             PublicData.Instance.CryptoKeyUpdated = true;

@@ -8,7 +8,7 @@ namespace dmService.Tests
     {
         private const string Loopback = "[16777343]";
 
-        private static PeerPc StartOldPc(string pin = "1234")
+        internal static PeerPc StartOldPc(string pin = "1234", System.Action<string> prepare = null)
         {
             var old = PeerPc.Start("old", home =>
             {
@@ -17,6 +17,8 @@ namespace dmService.Tests
                 File.WriteAllText(Path.Combine(home, "notes.txt"), "notes");
                 Directory.CreateDirectory(Path.Combine(home, ".config", "Evritra", "Settings"));
                 File.WriteAllText(Path.Combine(home, ".config", "Evritra", "Settings", "TimeZone.xml"), "<tz/>");
+                if (prepare != null)
+                    prepare(home);
             });
             old.Send("INITIALIZE_SELECTED_SIDE old");
             old.Send("DATA_TRANSFER_KEY share-key");
@@ -25,7 +27,7 @@ namespace dmService.Tests
             return old;
         }
 
-        private static void Search(PeerPc newPc, string pin = "1234", string key = "share-key")
+        internal static void Search(PeerPc newPc, string pin = "1234", string key = "share-key")
         {
             newPc.Send("INITIALIZE_SELECTED_SIDE new");
             newPc.Send("TRANSFER_TYPE_INIT_RESPONSE pc");
@@ -36,7 +38,7 @@ namespace dmService.Tests
             newPc.Send("SEARCH_BACKUP_SESSION_IN_DATABASE");
         }
 
-        private static void AssertConnected(PeerPc newPc, PeerPc old)
+        internal static void AssertConnected(PeerPc newPc, PeerPc old)
         {
             Assert.Equal("Connecting", newPc.WaitFor("ConnectDevice"));
             Assert.StartsWith("Connected, ", newPc.WaitFor("ConnectDevice"));

@@ -241,6 +241,7 @@ namespace dmService.Tests
             if (!Process.HasExited)
                 Quit();
             base.Dispose();
+            Directory.Delete(Root, true);
         }
     }
 }

@@ -1,8 +1,8 @@
 namespace DMigration.NamedPipeProtocol
 {
     /// <summary>
-    /// Service-to-app pipe messages of the old-PC pages, the cloud-client pages and the app update
-    /// (ids 300-399).
+    /// Service-to-app pipe messages of the pages and the app update (ids 300-399). The new PC's
+    /// scan and choose pages pass on what the old PC answered.
     /// </summary>
     public enum FromServiceMessageType
     {
@@ -14,6 +14,18 @@ namespace DMigration.NamedPipeProtocol
         DropboxInstallFail,
         InteractiveListChanged,
         DeviceConnectionStatus,
-        NewPCInfoChanged
+        NewPCInfoChanged,
+        // The old PC's categories with their selected size and count (JSON), when the scan is done and when the selection changes.
+        RecentFilesInfo,
+        FastMigrationChosenResponse,
+        // The old PC's FileListResponse JSON.
+        FileListResponse,
+        // The old PC's FileSelectResponse JSON (selection and sizes).
+        FileSelectResponse,
+        // "bytes|count|battery" of the chosen files.
+        TransferTotalSize,
+        // "yes", or the new PC's drives without room for the chosen files ("/,/data/").
+        CheckSpaceResult,
+        BatteryLeftTime
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Channels;
 using MigrationTool.Transfer.Download;
@@ -32,6 +33,8 @@ namespace MigrationTool.Transfer.Core
         private const int RecoverySeconds = 15;
 
         private bool m_Ended;
+        private readonly Dictionary<string, TaskCompletionSource<KeyValuePair<JObject, byte[]>>> m_Requests =
+            new Dictionary<string, TaskCompletionSource<KeyValuePair<JObject, byte[]>>>();
 
         public CoreContext()
         {
@@ -111,6 +114,24 @@ namespace MigrationTool.Transfer.Core
         {
             OutGoingSessionHelper.Add(new CoreSession { ID = sessionId, TopItems = items });
             Send(new JObject { { "Kind", "items" }, { "SessionId", sessionId }, { "Items", CoreItemJson.ToJson(items) } });
+        }
+
+        /// <summary>
+        /// Asks the peer and waits for its answer: the answer's bytes, or null when none comes in time.
+        /// </summary>
+        internal byte[] Request(JObject request, int timeoutMilliseconds, out JObject answer)
+        {
+            string id = Guid.NewGuid().ToString("N");
+            var waiter = new TaskCompletionSource<KeyValuePair<JObject, byte[]>>();
+            lock (m_Requests)
+                m_Requests[id] = waiter;
+            request["RequestId"] = id;
+            Send(request);
+            bool answered = waiter.Task.Wait(timeoutMilliseconds);
+            lock (m_Requests)
+                m_Requests.Remove(id);
+            answer = answered ? waiter.Task.Result.Key : null;
+            return answered ? waiter.Task.Result.Value : null;
         }
 
         internal void SetStatus(CoreContextStatus status)
@@ -242,6 +263,16 @@ namespace MigrationTool.Transfer.Core
                     IncomingSessionsHelper.Add(new CoreSession { ID = sessionId, TopItems = items });
                     ItemListReceived?.Invoke(this, sessionId, items);
                     break;
+                case "answer":
+                    TaskCompletionSource<KeyValuePair<JObject, byte[]>> waiter;
+                    lock (m_Requests)
+                        m_Requests.TryGetValue((string)header["RequestId"], out waiter);
+                    if (waiter != null)
+                        waiter.TrySetResult(new KeyValuePair<JObject, byte[]>(header, data));
+                    break;
+                case "speed":
+                    Send(new JObject { { "Kind", "answer" }, { "RequestId", header["RequestId"] } }, new byte[(int)header["Bytes"]]);
+                    break;
                 case "bye":
                     m_Ended = true;
                     CommandChannel.Close();
@@ -250,7 +281,7 @@ namespace MigrationTool.Transfer.Core
             }
         }
 
-        private void Send(JObject frame)
+        private void Send(JObject frame, byte[] data = null)
         {
             var channel = CommandChannel;
             if (channel == null)
@@ -260,7 +291,7 @@ namespace MigrationTool.Transfer.Core
             }
             try
             {
-                channel.Send(frame);
+                channel.Send(frame, data);
             }
             catch (Exception ex)
             {
@@ -271,6 +302,8 @@ namespace MigrationTool.Transfer.Core
         private void StartChannel(CommandChannel channel)
         {
             CommandChannel = channel;
+            if (IsConnectionInitiator)
+                DownloadManager.Context = this;
             var deviceId = TargetDevice.ID;
             channel.StartReading((header, data) =>
             {

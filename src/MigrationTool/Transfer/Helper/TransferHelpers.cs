@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using MigrationTool.Transfer.Core;
 using MigrationTool.Transfer.Services;
 
@@ -12,7 +14,19 @@ namespace MigrationTool.Transfer.Helper
         /// </summary>
         public static IEnumerable<CoreItemInfo> ConverterToCoreItemInfo(string[] files, CoreItemInfo parent)
         {
-            throw new NotImplementedException("Old PC ready and pairing: capture, search with the pin, connect with the key, PC info, disconnect");
+            var items = files.Where(File.Exists).Select(file => new FileInfo(file)).Select(file => (CoreItemInfo)new CoreFileInfo
+            {
+                ID = file.FullName,
+                FullName = file.FullName,
+                Name = file.Name,
+                DisplayName = file.Name,
+                Type = CoreItemType.COREFILE,
+                Length = file.Length,
+                LastWriteTime = file.LastWriteTime,
+                Parent = parent,
+                Checked = true
+            }).ToList();
+            return items.Count == 0 ? null : items;
         }
     }
 

@@ -1,10 +1,14 @@
-using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace MigrationTool.Transfer.Safe
 {
     public class RootDriveInfo
     {
+        /// <summary>
+        /// The drive's root, as Path.GetPathRoot gives it ("/" for the root file system).
+        /// </summary>
         public string DriverLetter { get; set; }
         public long TotalFreeSize { get; set; }
     }
@@ -18,9 +22,13 @@ namespace MigrationTool.Transfer.Safe
             get { return instance; }
         }
 
+        /// <summary>
+        /// This PC's fixed drives with the space free for the user.
+        /// </summary>
         public List<RootDriveInfo> GetCurrDrivesInfo()
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            return DriveInfo.GetDrives().Where(drive => drive.DriveType == DriveType.Fixed && drive.IsReady)
+                .Select(drive => new RootDriveInfo { DriverLetter = drive.RootDirectory.FullName, TotalFreeSize = drive.AvailableFreeSpace }).ToList();
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using DataMigration.Utilities.Helper;
+using GalaSoft.MvvmLight.Messaging;
 using DataMigration.Model;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
@@ -30,54 +32,99 @@ namespace dmService.Pages.New
             }
         }
 
+        /// <summary>
+        /// The old PC's answers to this page's requests go to the app as they come.
+        /// </summary>
         private Page_NewPCFileChoose()
         {
             DataContext = ViewModelLocator.NewPCTransferEx;
+            ViewModel.TransferSizeResponseHandle = response => Send(FromServiceMessageType.TransferTotalSize, response);
+            ViewModel.FileSelectResponseHandle = response => Send(FromServiceMessageType.FileSelectResponse, response);
+            ViewModel.GetBatteryLeftTimeResponseHandle = response => Send(FromServiceMessageType.BatteryLeftTime, response);
         }
 
+        private NewPCTransferExViewModel ViewModel
+        {
+            get { return (NewPCTransferExViewModel)DataContext; }
+        }
+
+        public override void ShowPage()
+        {
+            MvvmLightHelper.RegisterUniqueMessageHandler<string>(Messenger.Default, this, "Token_NewPCTransferViewModel_FileListResponse", OnFileListResponse);
+            MvvmLightHelper.RegisterUniqueMessageHandler<string>(Messenger.Default, this, "Token_NewPCTransferViewModel_CheckSpaceResult", OnCheckSpaceResult);
+        }
+
+        public override void HidePage()
+        {
+            MvvmLightHelper.UnRegisterUniqueMessageHandler<string>(Messenger.Default, this, "Token_NewPCTransferViewModel_FileListResponse", OnFileListResponse);
+            MvvmLightHelper.UnRegisterUniqueMessageHandler<string>(Messenger.Default, this, "Token_NewPCTransferViewModel_CheckSpaceResult", OnCheckSpaceResult);
+        }
+
+        /// <summary>
+        /// The files chosen here are what the transfer moves.
+        /// </summary>
         public void ChooseFinish()
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            PublicData.Instance.IsCustomizeMigration = true;
+            PublicData.Instance.FilesChosenInCustomMigration = true;
         }
 
         public void GetFileList(FileList_Item item)
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModel.GetFileListCommand.Execute(item);
         }
 
         public void SelectFile(FileList_Item item)
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModel.SelectFileCommand.Execute(item);
         }
 
+        /// <summary>
+        /// The old PC answers the sizes of the chosen files and settings together.
+        /// </summary>
         public void SelectedFilesSizeRequest()
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModel.GetSelectedSettingsSizeCommand.Execute(null);
         }
 
         public void SelectedSettingsSizeRequest()
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModel.GetSelectedSettingsSizeCommand.Execute(null);
         }
 
         public void SpeedTestRequest()
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModel.SpeedTestCommand.Execute(null);
         }
 
         public void TransferTotalSizeRequest()
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModel.GetTransferTotalSizeCommand.Execute(null);
         }
 
         public void CheckSpace()
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModel.GetRootDrivesSelectedFilesSizeCommand.Execute(null);
         }
 
         public void Scan()
         {
-            ViewModelLocator.NewPCTransferEx.ScanCommand.Execute(null);
+            ViewModel.ScanCommand.Execute(null);
+        }
+
+        private void OnFileListResponse(string response)
+        {
+            Send(FromServiceMessageType.FileListResponse, response);
+        }
+
+        private void OnCheckSpaceResult(string result)
+        {
+            Send(FromServiceMessageType.CheckSpaceResult, result);
+        }
+
+        private static void Send(FromServiceMessageType type, string payload)
+        {
+            ServiceMain.namedPipeServerPort.SendMessage((int)type, payload);
         }
     }
 }

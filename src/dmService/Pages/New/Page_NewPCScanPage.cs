@@ -1,4 +1,7 @@
 using System;
+using System.ComponentModel;
+using DataMigration.Utilities.Helper;
+using GalaSoft.MvvmLight.Messaging;
 using DataMigration.Model;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
@@ -35,9 +38,44 @@ namespace dmService.Pages.New
             DataContext = ViewModelLocator.NewPCTransferEx;
         }
 
+        private NewPCTransferExViewModel ViewModel
+        {
+            get { return (NewPCTransferExViewModel)DataContext; }
+        }
+
+        /// <summary>
+        /// Tells the app when the scan is done (and when the old PC's selection changes) and when the
+        /// old PC took the fast-migration choice.
+        /// </summary>
+        public override void ShowPage()
+        {
+            ViewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
+            ViewModel.PropertyChanged += TransferViewModel_PropertyChanged;
+            MvvmLightHelper.RegisterUniqueMessageHandler<string>(Messenger.Default, this, "Token_NewPCTransferViewModel_FastMigrationChosenResponse", OnFastMigrationChosenResponse);
+        }
+
+        public override void HidePage()
+        {
+            ViewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
+            MvvmLightHelper.UnRegisterUniqueMessageHandler<string>(Messenger.Default, this, "Token_NewPCTransferViewModel_FastMigrationChosenResponse", OnFastMigrationChosenResponse);
+        }
+
         public void SendFastMigrationChosen(string selection)
         {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
+            ViewModel.FastMigrationChosenCommand.Execute(selection);
+        }
+
+        private void TransferViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "Scanned" && ViewModel.Scanned)
+            {
+                ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.RecentFilesInfo, ViewModel.RecentFilesMgr.RecentFilesInfo);
+            }
+        }
+
+        private void OnFastMigrationChosenResponse(string response)
+        {
+            ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.FastMigrationChosenResponse, response);
         }
     }
 }
