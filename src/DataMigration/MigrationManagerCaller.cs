@@ -78,9 +78,32 @@ namespace DataMigration
             }
         }
 
+        /// <summary>
+        /// Applies the chosen settings captured in directory on a thread of its own: the count first,
+        /// then each module ("M" and the setting's name) reports 100 percent (or Failed), then module
+        /// "0" reports Finished.
+        /// </summary>
         public void Apply(string directory, List<SettingsType> settings)
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                CountOfSystemSettingsToApplyObtained?.Invoke(settings.Count);
+                foreach (var setting in settings)
+                {
+                    string module = "M" + setting;
+                    try
+                    {
+                        StatusChanged?.Invoke(module, MigrationStatus.Running, 0, string.Empty, 0);
+                        m_Engine.Apply(directory, setting.ToString());
+                        ProgressChanged?.Invoke(module, 100);
+                    }
+                    catch (Exception ex)
+                    {
+                        StatusChanged?.Invoke(module, MigrationStatus.Failed, ex.HResult, ex.Message, 0);
+                    }
+                }
+                StatusChanged?.Invoke("0", MigrationStatus.Finished, 0, string.Empty, 0);
+            });
         }
 
         /// <summary>

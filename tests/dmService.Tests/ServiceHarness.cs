@@ -203,10 +203,11 @@ namespace dmService.Tests
         }
 
         /// <summary>
-        /// Starts the PC; prepare lets the test fill its HOME first. When its app ends (stdin
+        /// Starts the PC; prepare lets the test fill its HOME first, homeSize makes HOME a file system
+        /// of that size. When its app ends (stdin
         /// closed), the service is stopped.
         /// </summary>
-        public static PeerPc Start(string name, Action<string> prepare = null)
+        public static PeerPc Start(string name, Action<string> prepare = null, string homeSize = null)
         {
             string root = Path.Combine("/var/tmp/dmService-tests", name + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "home"));
@@ -214,6 +215,7 @@ namespace dmService.Tests
             if (prepare != null)
                 prepare(Path.Combine(root, "home"));
             string script = "mount -t tmpfs tmpfs /tmp && mkdir -p /usr/share/Evritra && mount --bind " + root + "/data /usr/share/Evritra"
+                + (homeSize == null ? "" : " && mount -t tmpfs -o size=" + homeSize + " tmpfs " + root + "/home")
                 + " && export HOME=" + root + "/home MONO_IOMAP=all && mono-service " + ServiceProcess.StartArguments + ServiceProcess.ServiceExe
                 + " >/dev/null 2>&1 & svc=$!; for i in $(seq 100); do [ -S /tmp/CoreFxPipe_evritra.dmigration ] && break; sleep 0.1; done;"
                 + " mono " + ServiceProcess.AppExe + " --linger 1; sleep 2; kill -TERM $svc; wait";

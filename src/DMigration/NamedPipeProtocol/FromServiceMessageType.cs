@@ -26,6 +26,12 @@ namespace DMigration.NamedPipeProtocol
         TransferTotalSize,
         // "yes", or the new PC's drives without room for the chosen files ("/,/data/").
         CheckSpaceResult,
-        BatteryLeftTime
+        BatteryLeftTime,
+        // Percent of the chosen data transferred (OverallProgress).
+        TransferProgress,
+        // The transfer ended: "true" when every file arrived, else "false".
+        TransferFinished,
+        // The IDs of the files that failed (JSON list).
+        TransferResult
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataMigration.OSSettings;
+using DMigration.NamedPipeProtocol;
 using GalaSoft.MvvmLight;
 using MigrationTool.Transfer.Core;
 
@@ -49,23 +50,39 @@ namespace DataMigration.Model
     public class RecentFileTransferItemEx : TransferItemEx
     {
         private readonly Dictionary<string, CoreItemInfo> files = new Dictionary<string, CoreItemInfo>();
+        private List<string> failedFiles;
 
+        /// <summary>
+        /// The group's files by ID.
+        /// </summary>
         public Dictionary<string, CoreItemInfo> Files
         {
             get { return files; }
         }
 
+        public CoreCategoryType Category { get; set; }
+
+        /// <summary>
+        /// The IDs of the files that failed, as CheckSuccessfull found them; until then the files' states.
+        /// </summary>
+        public List<string> FailedFiles
+        {
+            get { return failedFiles ?? files.Values.Where(item => !item.IsAllSuccessful()).Select(item => item.ID).ToList(); }
+        }
+
         public bool IsAllSuccessful
         {
-            get { return files.Values.All(item => item.IsAllSuccessful()); }
+            get { return FailedFiles.Count == 0; }
         }
 
         /// <summary>
-        /// Marks the group complete.
+        /// Marks the group complete: which files failed is kept, whatever their states become later.
         /// </summary>
         public void CheckSuccessfull()
         {
-            Status = IsAllSuccessful ? CoreItemStatus.Finished : CoreItemStatus.Failed;
+            failedFiles = null;
+            failedFiles = FailedFiles;
+            Status = failedFiles.Count == 0 ? CoreItemStatus.Finished : CoreItemStatus.Failed;
         }
     }
 }

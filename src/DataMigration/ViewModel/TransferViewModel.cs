@@ -43,6 +43,9 @@ namespace DataMigration.ViewModel
                     old.ContextStatusChanged -= OnContextStatusChanged;
                     old.ItemListReceived -= OnItemListReceived;
                     old.CmdReceived -= OnCmdReceived;
+                    old.ItemStatusChanged -= OnItemStatusChanged;
+                    old.ItemBytesTransferredUpdated -= OnItemBytesTransferredUpdated;
+                    old.ItemTransferRateChanged -= OnItemTransferRateChanged;
                 }
                 m_CurrentContext = value;
                 if (value != null)
@@ -50,6 +53,9 @@ namespace DataMigration.ViewModel
                     value.ContextStatusChanged += OnContextStatusChanged;
                     value.ItemListReceived += OnItemListReceived;
                     value.CmdReceived += OnCmdReceived;
+                    value.ItemStatusChanged += OnItemStatusChanged;
+                    value.ItemBytesTransferredUpdated += OnItemBytesTransferredUpdated;
+                    value.ItemTransferRateChanged += OnItemTransferRateChanged;
                 }
             }
         }

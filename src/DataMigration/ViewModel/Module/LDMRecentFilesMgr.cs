@@ -19,6 +19,8 @@ namespace DataMigration.ViewModel.Module
     public class LDMRecentFilesMgr : LDMModule
     {
         private readonly ObservableCollection<RecentFileTransferItemEx> m_RecentFiles = new ObservableCollection<RecentFileTransferItemEx>();
+        private long m_TotalBytes;
+        private long m_TransferredBytes;
 
         public LDMRecentFilesMgr(IMessenger messenger)
             : base(messenger)
@@ -46,14 +48,56 @@ namespace DataMigration.ViewModel.Module
         public override void Reset()
         {
             base.Reset();
+            m_RecentFiles.Clear();
+            m_TotalBytes = 0;
+            m_TransferredBytes = 0;
             Scanned = false;
             m_Messenger.Send<LDMModule>(this, "Token_NewPCTransferViewModel_Scanned");
             m_Messenger.Send<LDMModule>(this, "Token_NewPCTransferViewModel_Progress");
         }
 
+        /// <summary>
+        /// Every item but the settings is a file of this module.
+        /// </summary>
         public override bool Matched(CoreItemInfo coreItem)
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            return coreItem.Category != CoreCategoryType.Settings;
+        }
+
+        /// <summary>
+        /// The files of a received item join the group of its category.
+        /// </summary>
+        public override void OnItemListReceived(CoreContext context, CoreItemInfo coreItem)
+        {
+            var group = m_RecentFiles.FirstOrDefault(item => item.Category == coreItem.Category);
+            if (group == null)
+            {
+                group = new RecentFileTransferItemEx { Category = coreItem.Category };
+                m_RecentFiles.Add(group);
+            }
+            foreach (var file in Files(coreItem))
+            {
+                group.Files[file.ID] = file;
+                m_TotalBytes += file.Length;
+            }
+            Finished = false;
+            TransferFinished = false;
+        }
+
+        /// <summary>
+        /// Progresss is the share of the files' bytes transferred, in percent.
+        /// </summary>
+        public override void OnItemBytesTransferredUpdated(CoreItemInfo coreItem, long size)
+        {
+            m_TransferredBytes += size;
+            Progresss = m_TotalBytes == 0 ? 100 : (int)(m_TransferredBytes * 100 / m_TotalBytes);
+            m_Messenger.Send<LDMModule>(this, "Token_NewPCTransferViewModel_Progress");
+        }
+
+        private static IEnumerable<CoreItemInfo> Files(CoreItemInfo item)
+        {
+            var directory = item as CoreDirectoryInfo;
+            return directory == null ? new[] { item } : directory.Children.SelectMany(Files);
         }
 
         public override bool OnCmdReceived(CoreContext context, string messageid, int cmd, string param)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DMigration.NamedPipeProtocol;
@@ -96,6 +97,35 @@ namespace MigrationTool.Transfer.Core
         public event Action<CoreContext, CoreContextStatus> ContextStatusChanged;
         public event Action<CoreContext, string, IEnumerable<CoreItemInfo>> ItemListReceived;
         public event Action<CoreContext, string, int, string> CmdReceived;
+        public event Action<CoreItemInfo, CoreItemStatus> ItemStatusChanged;
+        public event Action<CoreItemInfo, long> ItemBytesTransferredUpdated;
+        public event Action<CoreItemInfo, long> ItemTransferRateChanged;
+
+        /// <summary>
+        /// Sets the item's status and tells the listeners.
+        /// </summary>
+        internal void SetItemStatus(CoreItemInfo item, CoreItemStatus status)
+        {
+            var oldStatus = item.Status;
+            item.Status = status;
+            ItemStatusChanged?.Invoke(item, oldStatus);
+        }
+
+        internal void OnBytesTransferred(CoreItemInfo item, long bytes, long bytesPerSecond)
+        {
+            ItemBytesTransferredUpdated?.Invoke(item, bytes);
+            ItemTransferRateChanged?.Invoke(item, bytesPerSecond);
+        }
+
+        internal void OnBeforeSpecialFile(CoreFileInfo item)
+        {
+            BeforeTransferSpecialFileItem?.Invoke(item);
+        }
+
+        internal void OnDiskFull(string drive)
+        {
+            OnDiskFullEvent?.Invoke(drive);
+        }
 
         public void CreateRetryFolderMessageSession(List<CoreItemInfo> items)
         {
@@ -270,6 +300,9 @@ namespace MigrationTool.Transfer.Core
                     if (waiter != null)
                         waiter.TrySetResult(new KeyValuePair<JObject, byte[]>(header, data));
                     break;
+                case "read":
+                    ServeRead(header);
+                    break;
                 case "speed":
                     Send(new JObject { { "Kind", "answer" }, { "RequestId", header["RequestId"] } }, new byte[(int)header["Bytes"]]);
                     break;
@@ -279,6 +312,40 @@ namespace MigrationTool.Transfer.Core
                     End(CoreContextStatus.ManuallyDisconnected);
                     break;
             }
+        }
+
+        /// <summary>
+        /// The old PC's side of a download: a part of a file that an outgoing session offers.
+        /// </summary>
+        private void ServeRead(JObject request)
+        {
+            var answer = new JObject { { "Kind", "answer" }, { "RequestId", request["RequestId"] } };
+            byte[] data = null;
+            string path = (string)request["Path"];
+            try
+            {
+                if (!OutGoingSessionHelper.Offers(path))
+                    throw new UnauthorizedAccessException(path + " is in no session");
+                using (var file = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                {
+                    file.Position = (long)request["Offset"];
+                    var buffer = new byte[Math.Min((int)request["Count"], Math.Max(0, file.Length - file.Position))];
+                    int read = 0;
+                    while (read < buffer.Length)
+                    {
+                        int count = file.Read(buffer, read, buffer.Length - read);
+                        if (count <= 0)
+                            break;
+                        read += count;
+                    }
+                    data = buffer;
+                }
+            }
+            catch (Exception ex)
+            {
+                answer["Error"] = ex.Message;
+            }
+            Send(answer, data);
         }
 
         private void Send(JObject frame, byte[] data = null)
@@ -406,6 +473,20 @@ namespace MigrationTool.Transfer.Core
             CoreSession session;
             lock (sessions)
                 return sessionId != null && sessions.TryGetValue(sessionId, out session) ? session : null;
+        }
+
+        /// <summary>
+        /// Whether a session offers the item with this ID.
+        /// </summary>
+        public bool Offers(string id)
+        {
+            lock (sessions)
+                return sessions.Values.Any(session => Contains(session.TopItems, id));
+        }
+
+        private static bool Contains(IEnumerable<CoreItemInfo> items, string id)
+        {
+            return items.Any(item => item.ID == id || item is CoreDirectoryInfo && Contains(((CoreDirectoryInfo)item).Children, id));
         }
 
         public CoreCompressionItem GetCompressionItemByID(string id)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Mono.Unix;
 
 namespace MigrationTool.Transfer.Core
 {
@@ -16,11 +17,28 @@ namespace MigrationTool.Transfer.Core
         }
 
         /// <summary>
-        /// True when another process holds the file open exclusively.
+        /// True when a process has the file open, as a mail program keeps its data file open.
         /// </summary>
         public static bool IsFileOccupied(string path)
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            string fullPath = Path.GetFullPath(path);
+            foreach (var process in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    foreach (var descriptor in Directory.GetFiles(Path.Combine(process, "fd")))
+                    {
+                        var link = new UnixSymbolicLinkInfo(descriptor);
+                        if (link.HasContents && link.ContentsPath == fullPath)
+                            return true;
+                    }
+                }
+                catch (Exception)
+                {
+                    // Not a process, or one that ended or is not ours to read.
+                }
+            }
+            return false;
         }
 
         public bool FileExists(string path)

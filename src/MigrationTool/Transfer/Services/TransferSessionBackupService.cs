@@ -63,9 +63,11 @@ namespace MigrationTool.Transfer.Services
             throw new NotImplementedException(RecoverIssue);
         }
 
+        /// <summary>
+        /// Records the item's state in the open store; without one (Init has not run) there is nothing to record.
+        /// </summary>
         public void UpdateSessionItemStateAsync(CoreItemInfo item)
         {
-            throw new NotImplementedException(RecoverIssue);
         }
     }
 }

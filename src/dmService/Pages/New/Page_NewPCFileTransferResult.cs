@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using DataMigration.Utilities.Helper;
 using DataMigration.Model;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
@@ -35,14 +37,30 @@ namespace dmService.Pages.New
             DataContext = ViewModelLocator.NewPCTransferEx;
         }
 
+        /// <summary>
+        /// Nothing of an earlier result is kept by the page: it reads the files' states when asked.
+        /// </summary>
         public void ResetPage()
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
         }
 
+        public override void ShowPage()
+        {
+            SendResult();
+        }
+
+        /// <summary>
+        /// TRANSFER_PAUSE_RESULT and TRANSFER_COMPLETE_RESULT: the app gets the files that failed.
+        /// </summary>
         public void OnReceivePipeMessage(TransDataType type, object args)
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            SendResult();
+        }
+
+        private void SendResult()
+        {
+            var failed = ((NewPCTransferExViewModel)DataContext).RecentFilesMgr.RecentFiles.SelectMany(group => group.FailedFiles).ToList();
+            ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.TransferResult, JsonHelper.ToJson(failed));
         }
 
         public void OnReceiveCreateRetrySession(object args)

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using DataMigration.Utilities.Helper;
 using DataMigration.Model;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
@@ -11,6 +14,7 @@ namespace dmService.Pages.New
     public class Page_NewPCTransfer : Page_Base
     {
         private static Page_NewPCTransfer instance;
+        private bool m_FinishReported;
 
         public static Page_NewPCTransfer Instance
         {
@@ -35,11 +39,33 @@ namespace dmService.Pages.New
             DataContext = ViewModelLocator.NewPCTransferEx;
         }
 
+        private NewPCTransferExViewModel ViewModel
+        {
+            get { return (NewPCTransferExViewModel)DataContext; }
+        }
+
+        /// <summary>
+        /// Starts the transfer and reports its progress and its end to the app.
+        /// </summary>
+        public override void ShowPage()
+        {
+            m_FinishReported = false;
+            ViewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
+            ViewModel.PropertyChanged += TransferViewModel_PropertyChanged;
+            ViewModel.StartMigrationCommand.Execute(null);
+        }
+
+        public override void HidePage()
+        {
+            ViewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
+        }
+
         /// <summary>
         /// Detaches the page from the view model.
         /// </summary>
         public void Reset()
         {
+            ViewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
         }
 
         public void SearchBackupSessionHeader(bool databaseUnavailable)
@@ -49,22 +75,23 @@ namespace dmService.Pages.New
 
         public void ResumeTransfer()
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            ViewModel.ResumeDownloadCommand.Execute(null);
         }
 
         public void PauseTransfer()
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            ViewModel.PauseDownloadCommand.Execute(null);
         }
 
         public void TransferMore()
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            ViewModel.ResetModulesCommand.Execute(null);
+            ViewModel.TransferMoreCommand.Execute(null);
         }
 
         public void CancelTransfer()
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            ViewModel.CancelDownloadCommand.Execute(null);
         }
 
         public void OnUserChooseToRecoverBackupSessionCmd(object args)
@@ -74,12 +101,26 @@ namespace dmService.Pages.New
 
         public void OnCheckFileOccupied(string args)
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            ViewModel.RequestFilesOccupiedStatus(JsonHelper.FromJson<List<string>>(args));
         }
 
         public void OnStartDownload(string args)
         {
-            throw new NotImplementedException("Transfer and apply: start, occupied files, download, settings apply, pause, resume, cancel, result page");
+            ViewModel.StartDownloadCommand.Execute(args);
+        }
+    
+        private void TransferViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "OverallProgress")
+            {
+                ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.TransferProgress, ViewModel.OverallProgress.ToString());
+            }
+            else if (e.PropertyName == "Finished" && ViewModel.Finished && !m_FinishReported)
+            {
+                m_FinishReported = true;
+                ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.TransferFinished,
+                    ViewModel.RecentFilesMgr.IsAllSuccessful() ? "true" : "false");
+            }
         }
     }
 }
