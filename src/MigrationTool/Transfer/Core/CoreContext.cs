@@ -127,9 +127,12 @@ namespace MigrationTool.Transfer.Core
             OnDiskFullEvent?.Invoke(drive);
         }
 
+        /// <summary>
+        /// Retries the items as one pack that the old PC compresses (Compress_Request).
+        /// </summary>
         public void CreateRetryFolderMessageSession(List<CoreItemInfo> items)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            DownloadManager.BeginRetry(this, items);
         }
 
         public void SendCmd(int cmd, string param)
@@ -161,6 +164,8 @@ namespace MigrationTool.Transfer.Core
             lock (m_Requests)
                 m_Requests.Remove(id);
             answer = answered ? waiter.Task.Result.Key : null;
+            if (answer == null)
+                return null;
             return answered ? waiter.Task.Result.Value : null;
         }
 
@@ -210,6 +215,8 @@ namespace MigrationTool.Transfer.Core
                 MessageProcessor.MessageProcessors[TargetDevice.ID] = new MessageProcessor(this);
                 StartChannel(channel);
                 SetStatus(CoreContextStatus.Connected);
+                if (recovery)
+                    DownloadManager.OnReconnected(this);
                 return true;
             }
             catch (Exception ex)
@@ -324,21 +331,23 @@ namespace MigrationTool.Transfer.Core
             string path = (string)request["Path"];
             try
             {
-                if (!OutGoingSessionHelper.Offers(path))
+                var pack = OutGoingSessionHelper.GetCompressionItemByID(path);
+                if (pack == null && !OutGoingSessionHelper.Offers(path))
                     throw new UnauthorizedAccessException(path + " is in no session");
-                using (var file = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                var buffer = pack != null && pack.CompressionStrategy == CompressionStrategy.MemoryStream ? MemoryStreamBufferHelper.Instance.GetBuffer(path) : null;
+                using (var file = buffer != null ? (System.IO.Stream)new System.IO.MemoryStream(buffer, false)
+                    : new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
                 {
                     file.Position = (long)request["Offset"];
-                    var buffer = new byte[Math.Min((int)request["Count"], Math.Max(0, file.Length - file.Position))];
+                    data = new byte[Math.Min((int)request["Count"], Math.Max(0, file.Length - file.Position))];
                     int read = 0;
-                    while (read < buffer.Length)
+                    while (read < data.Length)
                     {
-                        int count = file.Read(buffer, read, buffer.Length - read);
+                        int count = file.Read(data, read, data.Length - read);
                         if (count <= 0)
                             break;
                         read += count;
                     }
-                    data = buffer;
                 }
             }
             catch (Exception ex)
@@ -389,6 +398,11 @@ namespace MigrationTool.Transfer.Core
             if (channel != CommandChannel || m_Ended || Status != CoreContextStatus.Connected)
                 return;
             SetStatus(CoreContextStatus.LosingConnection);
+            lock (m_Requests)
+            {
+                foreach (var waiter in m_Requests.Values)
+                    waiter.TrySetResult(new KeyValuePair<JObject, byte[]>(null, null));
+            }
             new Thread(() =>
             {
                 var deadline = DateTime.UtcNow.AddSeconds(RecoverySeconds);
@@ -447,6 +461,15 @@ namespace MigrationTool.Transfer.Core
             lock (sessions)
                 return sessionId != null && sessions.TryGetValue(sessionId, out session) ? session : null;
         }
+
+        /// <summary>
+        /// The ID of the session the top item came in, or null.
+        /// </summary>
+        public string GetSessionIdOf(CoreItemInfo topItem)
+        {
+            lock (sessions)
+                return sessions.Values.Where(session => session.TopItems.Contains(topItem)).Select(session => session.ID).FirstOrDefault();
+        }
     }
 
     /// <summary>
@@ -455,6 +478,7 @@ namespace MigrationTool.Transfer.Core
     public class CoreOutGoingSessionHelper
     {
         private readonly Dictionary<string, CoreSession> sessions = new Dictionary<string, CoreSession>();
+        private readonly Dictionary<string, CoreCompressionItem> compressionItems = new Dictionary<string, CoreCompressionItem>();
 
         public void Add(CoreSession session)
         {
@@ -466,6 +490,8 @@ namespace MigrationTool.Transfer.Core
         {
             lock (sessions)
                 sessions.Clear();
+            lock (compressionItems)
+                compressionItems.Clear();
         }
 
         public CoreSession GetSession(string sessionId)
@@ -489,9 +515,20 @@ namespace MigrationTool.Transfer.Core
             return items.Any(item => item.ID == id || item is CoreDirectoryInfo && Contains(((CoreDirectoryInfo)item).Children, id));
         }
 
+        public void AddCompressionItem(CoreCompressionItem item)
+        {
+            lock (compressionItems)
+                compressionItems[item.ID] = item;
+        }
+
+        /// <summary>
+        /// The pack with this ID, or null.
+        /// </summary>
         public CoreCompressionItem GetCompressionItemByID(string id)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            CoreCompressionItem item;
+            lock (compressionItems)
+                return id != null && compressionItems.TryGetValue(id, out item) ? item : null;
         }
     }
 }

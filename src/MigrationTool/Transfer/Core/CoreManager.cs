@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -115,9 +116,12 @@ namespace MigrationTool.Transfer.Core
             channel.Close();
         }
 
+        /// <summary>
+        /// The old PC offers the items again under the session ID, for the new PC to download.
+        /// </summary>
         public void CreateRecoverSession(CoreContext context, IEnumerable<CoreItemInfo> items, string sessionId)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            context.OutGoingSessionHelper.Add(new CoreSession { ID = sessionId, TopItems = items.ToList() });
         }
     }
 

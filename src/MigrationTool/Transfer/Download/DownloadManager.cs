@@ -8,7 +8,9 @@ using System.Threading;
 using DataMigration.Model;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Core;
+using MigrationTool.Transfer.Helper;
 using MRecentDocuments;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 
@@ -36,6 +38,9 @@ namespace MigrationTool.Transfer.Download
 
         private readonly ManualResetEventSlim m_NotPaused = new ManualResetEventSlim(true);
         private volatile bool m_Canceled;
+        private string m_RetryId;
+        private List<CoreItemInfo> m_RetryItems;
+        private string m_InterruptedSession;
 
         public static DownloadManager Instance
         {
@@ -114,14 +119,116 @@ namespace MigrationTool.Transfer.Download
             return 0;
         }
 
-        public void OnReceivedCompressionRequestAck(string param)
+        /// <summary>
+        /// Asks the old PC to pack the items for a retry (Compress_Request).
+        /// </summary>
+        internal void BeginRetry(CoreContext context, List<CoreItemInfo> items)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            m_Canceled = false;
+            m_NotPaused.Set();
+            m_RetryId = Guid.NewGuid().ToString("N");
+            m_RetryItems = items;
+            context.SendCmd((int)TransferCmd.Compress_Request,
+                new JObject { { "RetryId", m_RetryId }, { "Items", new JArray(items.Select(item => item.ID)) } }.ToString(Formatting.None));
         }
 
+        /// <summary>
+        /// The old PC packs the retry's items.
+        /// </summary>
+        public void OnReceivedCompressionRequestAck(string param)
+        {
+            if (param == m_RetryId)
+                m_RetryItems.ForEach(item => Context.SetItemStatus(item, CoreItemStatus.Transferring));
+        }
+
+        /// <summary>
+        /// The pack is ready: it is downloaded and unpacked in place, the old PC is told
+        /// (Compress_ResponseAck) and frees it (Compression_Item_Release); the items not in it fail.
+        /// </summary>
         public void OnReceivedCompressionResponse(string param)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            var response = JObject.Parse(param);
+            if ((string)response["RetryId"] != m_RetryId)
+                return;
+            var context = Context;
+            var items = m_RetryItems;
+            string packId = (string)response["PackId"];
+            new Thread(() =>
+            {
+                string part = Path.Combine(TempFolder, Guid.NewGuid().ToString("N"));
+                try
+                {
+                    Directory.CreateDirectory(TempFolder);
+                    using (var file = new FileStream(part, FileMode.Create, FileAccess.ReadWrite))
+                    {
+                        if (!Fetch(context, packId, -1, file, null))
+                            return;
+                        file.Position = 0;
+                        var byId = items.ToDictionary(item => item.ID);
+                        CompressionPack.Read(file, (id, data) =>
+                        {
+                            CoreItemInfo item;
+                            if (!byId.TryGetValue(id, out item))
+                                return;
+                            string target = TargetPath(item, item.Root);
+                            Directory.CreateDirectory(Path.GetDirectoryName(target));
+                            File.WriteAllBytes(target, data);
+                            context.SetItemStatus(item, CoreItemStatus.Finished);
+                            byId.Remove(id);
+                        });
+                        foreach (var item in byId.Values)
+                            context.SetItemStatus(item, CoreItemStatus.Failed);
+                    }
+                    context.SendCmd((int)TransferCmd.Compress_ResponseAck, packId);
+                    context.SendCmd((int)TransferCmd.Compression_Item_Release, packId);
+                    OnTransferSessionFinish?.Invoke(new TransferSession { TopItems = items });
+                }
+                catch (IOException ex)
+                {
+                    Logger.Error(ex, "Retry pack {0} failed", packId);
+                    items.ForEach(item => context.SetItemStatus(item, CoreItemStatus.Failed));
+                }
+                finally
+                {
+                    File.Delete(part);
+                }
+            }) { IsBackground = true, Name = "Retry" }.Start();
+        }
+
+        /// <summary>
+        /// The link to the old PC is back: a download that the loss interrupted is asked for again.
+        /// </summary>
+        internal void OnReconnected(CoreContext context)
+        {
+            string sessionId = m_InterruptedSession;
+            m_InterruptedSession = null;
+            if (sessionId != null)
+                context.SendCmd((int)TransferCmd.Session_Retry_Request, sessionId);
+        }
+
+        /// <summary>
+        /// Copies the peer's file (of the given length, or up to its end when length is -1) into
+        /// target part by part. False when the transfer was canceled.
+        /// </summary>
+        private bool Fetch(CoreContext context, string path, long length, Stream target, CoreItemInfo item)
+        {
+            var watch = Stopwatch.StartNew();
+            while (length < 0 || target.Length < length)
+            {
+                m_NotPaused.Wait();
+                if (m_Canceled)
+                    return false;
+                JObject answer;
+                var data = context.Request(new JObject { { "Kind", "read" }, { "Path", path }, { "Offset", target.Length }, { "Count", ChunkBytes } }, 60000, out answer);
+                if (answer == null || answer["Error"] != null || data.Length == 0 && length >= 0)
+                    throw new IOException(answer == null ? "no answer" : (string)answer["Error"] ?? "file ended early");
+                if (data.Length == 0)
+                    break;
+                target.Write(data, 0, data.Length);
+                if (item != null)
+                    context.OnBytesTransferred(item, data.Length, (long)(target.Length / Math.Max(watch.Elapsed.TotalSeconds, 0.001)));
+            }
+            return true;
         }
 
         /// <summary>
@@ -165,23 +272,10 @@ namespace MigrationTool.Transfer.Download
             try
             {
                 Directory.CreateDirectory(TempFolder);
+                bool fetched;
                 using (var file = new FileStream(part, FileMode.Create, FileAccess.Write))
-                {
-                    var watch = Stopwatch.StartNew();
-                    while (file.Length < item.Length)
-                    {
-                        m_NotPaused.Wait();
-                        if (m_Canceled)
-                            break;
-                        JObject answer;
-                        var data = context.Request(new JObject { { "Kind", "read" }, { "Path", item.ID }, { "Offset", file.Length }, { "Count", ChunkBytes } }, 60000, out answer);
-                        if (answer == null || answer["Error"] != null || data.Length == 0)
-                            throw new IOException(answer == null ? "no answer" : (string)answer["Error"] ?? "file ended early");
-                        file.Write(data, 0, data.Length);
-                        context.OnBytesTransferred(item, data.Length, (long)(file.Length / Math.Max(watch.Elapsed.TotalSeconds, 0.001)));
-                    }
-                }
-                if (m_Canceled)
+                    fetched = Fetch(context, item.ID, item.Length, file, item);
+                if (!fetched)
                 {
                     File.Delete(part);
                     context.SetItemStatus(item, CoreItemStatus.Canceled);
@@ -191,6 +285,15 @@ namespace MigrationTool.Transfer.Download
                 File.Delete(target);
                 File.Move(part, target);
                 context.SetItemStatus(item, CoreItemStatus.Finished);
+            }
+            catch (IOException ex) when (context.Status == CoreContextStatus.LosingConnection)
+            {
+                // The link is lost: the item waits and the session is asked for again once it is back.
+                Logger.Warn(ex, "Download of {0} interrupted", item.ID);
+                File.Delete(part);
+                context.SetItemStatus(item, CoreItemStatus.None);
+                m_InterruptedSession = context.IncomingSessionsHelper.GetSessionIdOf(top);
+                return false;
             }
             catch (IOException ex)
             {

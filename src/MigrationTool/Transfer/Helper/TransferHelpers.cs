@@ -62,20 +62,44 @@ namespace MigrationTool.Transfer.Helper
     }
 
     /// <summary>
-    /// In-memory compression buffers of the old PC.
+    /// In-memory compression buffers of the old PC, by pack ID.
     /// </summary>
     public class MemoryStreamBufferHelper
     {
         private static readonly MemoryStreamBufferHelper instance = new MemoryStreamBufferHelper();
+        private readonly Dictionary<string, byte[]> buffers = new Dictionary<string, byte[]>();
 
         public static MemoryStreamBufferHelper Instance
         {
             get { return instance; }
         }
 
+        public void AddBuffer(string id, byte[] buffer)
+        {
+            lock (buffers)
+                buffers[id] = buffer;
+        }
+
+        /// <summary>
+        /// The buffer, or null when there is none.
+        /// </summary>
+        public byte[] GetBuffer(string id)
+        {
+            byte[] buffer;
+            lock (buffers)
+                return buffers.TryGetValue(id, out buffer) ? buffer : null;
+        }
+
         public void RemoveBuffer(string id)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            lock (buffers)
+                buffers.Remove(id);
+        }
+
+        public void Clear()
+        {
+            lock (buffers)
+                buffers.Clear();
         }
     }
 }

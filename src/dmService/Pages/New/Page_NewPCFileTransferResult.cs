@@ -1,5 +1,7 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
+using MigrationTool.Transfer.Core;
 using DataMigration.Utilities.Helper;
 using DataMigration.Model;
 using DataMigration.ViewModel;
@@ -63,14 +65,46 @@ namespace dmService.Pages.New
             ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.TransferResult, JsonHelper.ToJson(failed));
         }
 
+        /// <summary>
+        /// Retries the files that failed: they go back to None (so the backup session learns it)
+        /// and ResumeFailedTask sends them again; the app is told when the retry ends.
+        /// </summary>
         public void OnReceiveCreateRetrySession(object args)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            var viewModel = (NewPCTransferExViewModel)DataContext;
+            var context = viewModel.CurrentContext;
+            if (context == null)
+                return;
+            foreach (var group in viewModel.RecentFilesMgr.RecentFiles.Where(group => !group.IsAllSuccessful))
+            {
+                foreach (var id in group.FailedFiles)
+                    context.SetItemStatus(group.Files[id], CoreItemStatus.None);
+            }
+            PublicData.Instance.RetrySession = true;
+            viewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
+            viewModel.PropertyChanged += TransferViewModel_PropertyChanged;
+            viewModel.ResumeFailedTaskCommand.Execute(null);
         }
 
+        /// <summary>
+        /// Stops a running retry.
+        /// </summary>
         public void OnReceiveAbortRetryCommand(object args)
         {
-            throw new NotImplementedException("Retry failed files: the retry session and the compression sub-protocol");
+            PublicData.Instance.RetrySession = false;
+            ((NewPCTransferExViewModel)DataContext).CancelDownloadCommand.Execute(null);
+        }
+
+        private void TransferViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            var viewModel = (NewPCTransferExViewModel)DataContext;
+            if (e.PropertyName == "Finished" && viewModel.Finished)
+            {
+                viewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
+                PublicData.Instance.RetrySession = false;
+                ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.TransferFinished,
+                    viewModel.RecentFilesMgr.IsAllSuccessful() ? "true" : "false");
+            }
         }
     }
 }
