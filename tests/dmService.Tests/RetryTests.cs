@@ -18,6 +18,7 @@ namespace dmService.Tests
             newPc.WaitFor("RecentFilesInfo");
             newPc.Send("MIGRATION_METHOD_CHOSEN 0");
             newPc.Send("FAST_MIGRATION_CHOSEN no|yes|no");
+            newPc.WaitFor("RecentFilesInfo");
             newPc.WaitFor("FastMigrationChosenResponse");
             newPc.Send("PAGE_SHOW_HIDE NewPCTransferPage_Show");
         }

@@ -28,6 +28,7 @@ namespace dmService.Tests
             newPc.WaitFor("RecentFilesInfo");
             newPc.Send("MIGRATION_METHOD_CHOSEN " + settings);
             newPc.Send("FAST_MIGRATION_CHOSEN " + fast);
+            newPc.WaitFor("RecentFilesInfo");
             newPc.WaitFor("FastMigrationChosenResponse");
         }
 

@@ -213,6 +213,8 @@ namespace MigrationTool.Transfer.Download
         private bool Fetch(CoreContext context, string path, long length, Stream target, CoreItemInfo item)
         {
             var watch = Stopwatch.StartNew();
+            if (m_Canceled)
+                return false;
             while (length < 0 || target.Length < length)
             {
                 m_NotPaused.Wait();
