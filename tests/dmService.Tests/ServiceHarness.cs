@@ -175,6 +175,8 @@ namespace dmService.Tests
     /// </summary>
     internal sealed class PeerPc : AppClient
     {
+        private bool keep;
+
         private PeerPc(Process process, string root)
             : base(process)
         {
@@ -207,9 +209,9 @@ namespace dmService.Tests
         /// of that size. When its app ends (stdin
         /// closed), the service is stopped.
         /// </summary>
-        public static PeerPc Start(string name, Action<string> prepare = null, string homeSize = null)
+        public static PeerPc Start(string name, Action<string> prepare = null, string homeSize = null, string root = null)
         {
-            string root = Path.Combine("/var/tmp/dmService-tests", name + "-" + Guid.NewGuid().ToString("N"));
+            root = root ?? Path.Combine("/var/tmp/dmService-tests", name + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "home"));
             Directory.CreateDirectory(Path.Combine(root, "data"));
             if (prepare != null)
@@ -217,7 +219,7 @@ namespace dmService.Tests
             string script = "mount -t tmpfs tmpfs /tmp && mkdir -p /usr/share/Evritra && mount --bind " + root + "/data /usr/share/Evritra"
                 + (homeSize == null ? "" : " && mount -t tmpfs -o size=" + homeSize + " tmpfs " + root + "/home")
                 + " && export HOME=" + root + "/home MONO_IOMAP=all && mono-service " + ServiceProcess.StartArguments + ServiceProcess.ServiceExe
-                + " >/dev/null 2>&1 & svc=$!; for i in $(seq 100); do [ -S /tmp/CoreFxPipe_evritra.dmigration ] && break; sleep 0.1; done;"
+                + " >/dev/null 2>&1 & svc=$!; echo $svc > " + root + "/service.pid; for i in $(seq 100); do [ -S /tmp/CoreFxPipe_evritra.dmigration ] && break; sleep 0.1; done;"
                 + " mono " + ServiceProcess.AppExe + " --linger 1; sleep 2; kill -TERM $svc; wait";
             var process = Process.Start(new ProcessStartInfo("unshare", "-m --propagation private sh -c \"" + script + "\"")
             {
@@ -227,6 +229,16 @@ namespace dmService.Tests
                 RedirectStandardError = true
             });
             return new PeerPc(process, root);
+        }
+
+        /// <summary>
+        /// Stops the service (SIGTERM) and leaves the app; the PC's folders stay for a restart.
+        /// </summary>
+        public void StopService()
+        {
+            Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(Root, "service.pid")).Trim()).WaitForExit();
+            Process.WaitForExit(20000);
+            keep = true;
         }
 
         /// <summary>
@@ -243,7 +255,8 @@ namespace dmService.Tests
             if (!Process.HasExited)
                 Quit();
             base.Dispose();
-            Directory.Delete(Root, true);
+            if (!keep)
+                Directory.Delete(Root, true);
         }
     }
 }

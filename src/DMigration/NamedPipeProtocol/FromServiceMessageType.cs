@@ -32,6 +32,8 @@ namespace DMigration.NamedPipeProtocol
         // The transfer ended: "true" when every file arrived, else "false".
         TransferFinished,
         // The IDs of the files that failed (JSON list).
-        TransferResult
+        TransferResult,
+        // The stored backup sessions (JSON list of headers), or "databaseUnavailable".
+        BackupSessionHeaders
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using DataMigration.Model;
 using MigrationTool.Transfer.Services;
 
 namespace DataMigration.Utilities.Helper
@@ -12,7 +13,9 @@ namespace DataMigration.Utilities.Helper
         {
             if (session == null)
                 return;
-            throw new NotImplementedException("Resume an interrupted transfer from its backup session");
+            TransferSessionBackupService.Instance.DropSession(session.SessionId);
+            if (PublicData.Instance.LastBackupSession == session)
+                PublicData.Instance.LastBackupSession = null;
         }
     }
 }

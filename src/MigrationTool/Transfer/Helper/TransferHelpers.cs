@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MigrationTool.Transfer.Core;
+using DataMigration.Model;
+using DMigration.NamedPipeProtocol;
+using MigrationTool.Transfer.Download;
 using MigrationTool.Transfer.Services;
 
 namespace MigrationTool.Transfer.Helper
@@ -31,33 +34,98 @@ namespace MigrationTool.Transfer.Helper
     }
 
     /// <summary>
-    /// Recovery of a stored session on the new PC.
+    /// Recovery of a stored session on the new PC: its items not yet transferred are asked of the
+    /// old PC again and downloaded; the session is dropped once every file is done.
     /// </summary>
     public class RecoverSessionHelper
     {
-        private const string RecoverIssue = "Resume an interrupted transfer from its backup session";
         private static readonly RecoverSessionHelper instance = new RecoverSessionHelper();
+        private BackupSessionHeader m_Session;
+
+        private RecoverSessionHelper()
+        {
+            DownloadManager.Instance.OnTransferSessionFinish += OnTransferSessionFinish;
+        }
 
         public static RecoverSessionHelper Instance
         {
             get { return instance; }
         }
 
+        /// <summary>
+        /// The top items of the session that are not all transferred; settings count as done.
+        /// </summary>
         public IEnumerable<CoreItemInfo> CoreItemInfoList { get; private set; }
 
+        /// <summary>
+        /// Rebuilds the session's item trees (of PublicData.LastBackupSession) with their states.
+        /// </summary>
         public void ToCoreItemInfo(CoreContext context, Dictionary<string, List<ItemContent>> itemListGroup)
         {
-            throw new NotImplementedException(RecoverIssue);
+            m_Session = PublicData.Instance.LastBackupSession;
+            var contents = itemListGroup.Values.SelectMany(group => group).ToList();
+            var items = contents.ToDictionary(content => content.ItemId, content => content.IsDirectory
+                ? (CoreItemInfo)new CoreDirectoryInfo { Type = CoreItemType.COREDIR, Children = new List<CoreItemInfo>() }
+                : new CoreFileInfo { Type = CoreItemType.COREFILE });
+            foreach (var content in contents)
+            {
+                var item = items[content.ItemId];
+                item.ID = content.ItemId;
+                item.FullName = content.FullName;
+                item.Name = item.DisplayName = content.Name;
+                item.Category = content.Category;
+                item.Length = content.Length;
+                item.Status = content.Status;
+                item.Checked = true;
+                if (content.ParentId != null)
+                {
+                    item.Parent = items[content.ParentId];
+                    ((List<CoreItemInfo>)((CoreDirectoryInfo)item.Parent).Children).Add(item);
+                }
+            }
+            foreach (var directory in items.Values.OfType<CoreDirectoryInfo>())
+                directory.FileCount = Files(directory).Count();
+            CoreItemInfoList = items.Values.Where(item => item.Parent == null && item.Category != CoreCategoryType.Settings && !item.IsAllSuccessful()).ToList();
         }
 
+        /// <summary>
+        /// What the old PC is asked to offer again (SendRecoverSessionItems).
+        /// </summary>
         public List<StructureData.TemporarySessionParam> GetCategoryTopItemInfo()
         {
-            throw new NotImplementedException(RecoverIssue);
+            return CoreItemInfoList.Select(item => new StructureData.TemporarySessionParam
+            {
+                SessionId = m_Session.SessionId,
+                TopItemCategory = item.Category,
+                TopItemPath = item.FullName
+            }).ToList();
         }
 
+        /// <summary>
+        /// The old PC offers the items again (path → its item ID): those it has are downloaded.
+        /// </summary>
         public void OnRemoteReadyForRecoverSession(CoreContext context, Dictionary<string, string> correlation)
         {
-            throw new NotImplementedException(RecoverIssue);
+            var items = CoreItemInfoList.Where(item => correlation.ContainsKey(item.FullName)).ToList();
+            context.IncomingSessionsHelper.Add(new CoreSession { ID = m_Session.SessionId, TopItems = items });
+            TransferSessionBackupService.Instance.ResumeSession(m_Session.SessionId);
+            context.DownloadManager.CreateTransferSession(items);
+        }
+
+        private void OnTransferSessionFinish(TransferSession session)
+        {
+            var recovered = m_Session;
+            if (recovered != null && session != null && CoreItemInfoList.All(item => item.IsAllSuccessful()))
+            {
+                m_Session = null;
+                TransferSessionBackupService.Instance.DropSession(recovered.SessionId);
+            }
+        }
+
+        private static IEnumerable<CoreItemInfo> Files(CoreItemInfo item)
+        {
+            var directory = item as CoreDirectoryInfo;
+            return directory == null ? new[] { item } : directory.Children.SelectMany(Files);
         }
     }
 

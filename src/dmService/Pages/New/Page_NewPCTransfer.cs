@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
+using MigrationTool.Transfer.Services;
 using DataMigration.Utilities.Helper;
 using DataMigration.Model;
 using DataMigration.ViewModel;
@@ -68,9 +70,13 @@ namespace dmService.Pages.New
             ViewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
         }
 
+        /// <summary>
+        /// Tells the app which stored sessions it can resume.
+        /// </summary>
         public void SearchBackupSessionHeader(bool databaseUnavailable)
         {
-            throw new NotImplementedException("Resume an interrupted transfer from its backup session");
+            ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.BackupSessionHeaders,
+                databaseUnavailable ? (object)"databaseUnavailable" : TransferSessionBackupService.Instance.GetSessionHeaders());
         }
 
         public void ResumeTransfer()
@@ -94,9 +100,15 @@ namespace dmService.Pages.New
             ViewModel.CancelDownloadCommand.Execute(null);
         }
 
+        /// <summary>
+        /// The stored session with the ID given becomes the one to resume (recover mode).
+        /// </summary>
         public void OnUserChooseToRecoverBackupSessionCmd(object args)
         {
-            throw new NotImplementedException("Resume an interrupted transfer from its backup session");
+            var session = TransferSessionBackupService.Instance.GetSessionHeaders().FirstOrDefault(header => header.SessionId == args.ToString());
+            if (session != null)
+                session.IsRecover = true;
+            PublicData.Instance.LastBackupSession = session;
         }
 
         public void OnCheckFileOccupied(string args)
@@ -104,8 +116,18 @@ namespace dmService.Pages.New
             ViewModel.RequestFilesOccupiedStatus(JsonHelper.FromJson<List<string>>(args));
         }
 
+        /// <summary>
+        /// The download starts; its session is stored first so that it can be resumed.
+        /// </summary>
         public void OnStartDownload(string args)
         {
+            var context = ViewModel.CurrentContext;
+            var session = context == null ? null : context.IncomingSessionsHelper.GetSession(JsonHelper.FromJson<List<string>>(args)[0]);
+            if (session != null)
+            {
+                PublicData.Instance.LastBackupSession = TransferSessionBackupService.Instance.SaveSession(session.ID,
+                    context.TargetDevice.DeviceSN, PublicData.Instance.IsCustomizeMigration, session.TopItems);
+            }
             ViewModel.StartDownloadCommand.Execute(args);
         }
     

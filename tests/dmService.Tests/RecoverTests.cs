@@ -1,0 +1,90 @@
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace dmService.Tests
+{
+    public class RecoverTests
+    {
+        [Fact]
+        public void AnInterruptedTransferIsResumedFromItsBackupSession()
+        {
+            using (var old = PairingTests.StartOldPc(prepare: home =>
+            {
+                File.WriteAllText(Path.Combine(home, "Documents", "a-first.txt"), "first");
+                File.WriteAllText(Path.Combine(home, "Documents", "z.txt"), "last");
+                using (var big = File.Create(Path.Combine(home, "Documents", "big.bin")))
+                    big.SetLength(512L << 20);
+            }))
+            {
+                string root;
+                using (var newPc = PeerPc.Start("new"))
+                {
+                    root = newPc.Root;
+                    newPc.Send("DATA_TRANSFER_SESSION_ID user1");
+                    Assert.Equal("[]", newPc.WaitFor("BackupSessionHeaders"));
+                    PairingTests.Search(newPc);
+                    PairingTests.AssertConnected(newPc, old);
+                    newPc.Send("PAGE_SHOW_HIDE NewPCScanPage_Show");
+                    newPc.Send("REQUEST_SCAN_START");
+                    newPc.WaitFor("RecentFilesInfo");
+                    newPc.Send("MIGRATION_METHOD_CHOSEN 0");
+                    newPc.Send("FAST_MIGRATION_CHOSEN no|yes|no");
+                    newPc.WaitFor("FastMigrationChosenResponse");
+                    newPc.Send("PAGE_SHOW_HIDE NewPCTransferPage_Show");
+                    newPc.Send("STOP_CURRENT_TRANSFER " + newPc.WaitFor("FilesOccupiedResponse"));
+                    ServiceProcess.WaitUntil(() => File.Exists(Path.Combine(newPc.Home, "Documents", "a-first.txt")), 20000, "nothing arrived");
+                    newPc.StopService();
+                }
+                Assert.Equal("LosingConnection", old.WaitFor("DeviceConnectionStatus"));
+                Assert.Equal("Disconnected", old.WaitFor("DeviceConnectionStatus", 30000));
+
+                using (var newPc = PeerPc.Start("new", root: root))
+                {
+                    // A store that cannot be opened.
+                    string hash;
+                    using (var sha = SHA256.Create())
+                        hash = string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes("baduser|LDM_9D1C1645-88B4-4961-89E6-438D4915DD97")).Select(b => b.ToString("x2")));
+                    Directory.CreateDirectory(Path.Combine(newPc.DataDir, "Migration", hash + ".db"));
+                    newPc.Send("DATA_TRANSFER_SESSION_ID baduser");
+                    Assert.Equal("databaseUnavailable", newPc.WaitFor("BackupSessionHeaders"));
+
+                    newPc.Send("DATA_TRANSFER_SESSION_ID user1");
+                    var header = (JObject)JArray.Parse(newPc.WaitFor("BackupSessionHeaders")).Single();
+                    Assert.Equal(5, (long)header["FileCount"]);
+                    File.WriteAllText(Path.Combine(newPc.Home, "Documents", "a-first.txt"), "local");
+
+                    newPc.Send("LOAD_BACKUP_SESSION_TO_RECOVER_CMD " + header["SessionId"]);
+                    newPc.Send("DATA_TRANSFER_KEY share-key");
+                    newPc.Send("PAGE_SHOW_HIDE NewPCDiscoveryPage_Show");
+                    newPc.Send("DATA_DISCOVERY_KEY 1234");
+                    newPc.Send("UPDATE_REACHABLE_IP_LIST [16777343]");
+                    newPc.Send("SEARCH_BACKUP_SESSION_IN_DATABASE");
+                    Assert.Equal("matched", newPc.WaitFor("ValidateTargetBackupSessionResult"));
+                    newPc.Send("PAGE_SHOW_HIDE NewPCScanPage_Show");
+                    newPc.Send("REQUEST_SCAN_START");
+                    newPc.WaitFor("RecentFilesInfo");
+                    newPc.Send("BACKUP_SESSION_CHOSEN_TO_RECOVER");
+                    Assert.Equal("yes", newPc.WaitFor("ReportLoadBackupSessionResult"));
+                    newPc.Send("PAGE_SHOW_HIDE NewPCTransferPage_Show");
+                    Assert.Equal("true", newPc.WaitFor("TransferFinished", 60000));
+
+                    Assert.Equal("local", File.ReadAllText(Path.Combine(newPc.Home, "Documents", "a-first.txt")));
+                    Assert.Equal(512L << 20, new FileInfo(Path.Combine(newPc.Home, "Documents", "big.bin")).Length);
+                    Assert.Equal("hello", File.ReadAllText(Path.Combine(newPc.Home, "Documents", "sub", "a.txt")));
+                    Assert.Equal("last", File.ReadAllText(Path.Combine(newPc.Home, "Documents", "z.txt")));
+
+                    // Every file done: the session is dropped.
+                    newPc.Send("DATA_TRANSFER_SESSION_ID user1");
+                    Assert.Equal("[]", newPc.WaitFor("BackupSessionHeaders"));
+                    newPc.Send("PAGE_SHOW_HIDE PCRecognitionPage_Show");
+                    newPc.Send("PAGE_SHOW_HIDE PCRecognitionPage_Show");
+                    Assert.Equal("[]", newPc.WaitFor("BackupSessionHeaders"));
+                }
+            }
+        }
+    }
+}
