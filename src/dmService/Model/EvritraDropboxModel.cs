@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Evritra.DropboxAPI;
 
 namespace dmService.Model
@@ -15,11 +16,11 @@ namespace dmService.Model
     }
 
     /// <summary>
-    /// The cloud client's install state, shared by both PCs.
+    /// The cloud client's install on this PC and the sign-in it uses (the new PC hands it to the
+    /// old PC).
     /// </summary>
     public class EvritraDropboxModel
     {
-        private const string CloudIssue = "Cloud-client migration (the Dropbox path)";
         private static readonly EvritraDropboxModel instance = new EvritraDropboxModel();
 
         public static EvritraDropboxModel Instance
@@ -29,25 +30,38 @@ namespace dmService.Model
 
         public static void LaunchDropboxClient()
         {
-            throw new NotImplementedException(CloudIssue);
+            DropboxAgent.Instance.Launch();
         }
 
         public InstallPhase Phase { get; private set; }
 
         public string Token { get; set; }
 
+        /// <summary>
+        /// The old PC's install status, as it last reported it.
+        /// </summary>
         public string OldPCStatus { get; set; }
 
         public event Action InstallFinished;
 
+        /// <summary>
+        /// Installs in the background with the sign-in; InstallFinished tells when it ended.
+        /// </summary>
         public void DownloadAndInstallDropboxClient()
         {
-            throw new NotImplementedException(CloudIssue);
+            Phase = InstallPhase.Installing;
+            string token = Token;
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                DropboxAgent.Instance.Install(token);
+                Phase = GetDropboxInstallStatus() == DropboxAgent.DropboxInstallStatus.LoginSucceeded ? InstallPhase.Finished : InstallPhase.Failed;
+                InstallFinished?.Invoke();
+            });
         }
 
         public DropboxAgent.DropboxInstallStatus GetDropboxInstallStatus()
         {
-            throw new NotImplementedException(CloudIssue);
+            return DropboxAgent.Instance.GetDropboxInstallStatus();
         }
 
         /// <summary>

@@ -35,14 +35,17 @@ namespace dmService.Pages.New
             DataContext = ViewModelLocator.NewPCTransferEx;
         }
 
+        /// <summary>
+        /// Launches the client on the old PC.
+        /// </summary>
         public void LaunchDropboxClient()
         {
-            throw new NotImplementedException("Cloud-client migration (the Dropbox path)");
+            ViewModelLocator.NewPCTransferEx.LaunchDropboxClientOnOldPC();
         }
 
         public void RetryInstallDropbox()
         {
-            throw new NotImplementedException("Cloud-client migration (the Dropbox path)");
+            ViewModelLocator.NewPCTransferEx.DownloadAndInstallDropbox();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using dmService.Model;
 using DataMigration.Model;
 using DataMigration.ViewModel;
 using DMigration.NamedPipeProtocol;
@@ -35,14 +36,20 @@ namespace dmService.Pages.New
             DataContext = ViewModelLocator.NewPCTransferEx;
         }
 
+        /// <summary>
+        /// Keeps the sign-in (both its parts) for the installs.
+        /// </summary>
         public void SetOauthInfo(string p1, string p2)
         {
-            throw new NotImplementedException("Cloud-client migration (the Dropbox path)");
+            EvritraDropboxModel.Instance.Token = p1 + "|" + p2;
         }
 
+        /// <summary>
+        /// Installs the client here and on the old PC.
+        /// </summary>
         public void DownloadAndInstallDropboxClient()
         {
-            throw new NotImplementedException("Cloud-client migration (the Dropbox path)");
+            ViewModelLocator.NewPCTransferEx.DownloadAndInstallDropbox();
         }
     }
 }
