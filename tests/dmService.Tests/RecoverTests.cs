@@ -26,14 +26,7 @@ namespace dmService.Tests
                     root = newPc.Root;
                     newPc.Send("DATA_TRANSFER_SESSION_ID user1");
                     Assert.Equal("[]", newPc.WaitFor("BackupSessionHeaders"));
-                    PairingTests.Search(newPc);
-                    PairingTests.AssertConnected(newPc, old);
-                    newPc.Send("PAGE_SHOW_HIDE NewPCScanPage_Show");
-                    newPc.Send("REQUEST_SCAN_START");
-                    newPc.WaitFor("RecentFilesInfo");
-                    newPc.Send("MIGRATION_METHOD_CHOSEN 0");
-                    newPc.Send("FAST_MIGRATION_CHOSEN no|yes|no");
-                    newPc.WaitFor("FastMigrationChosenResponse");
+                    TransferTests.PairAndChoose(old, newPc, "0", "no|yes|no");
                     newPc.Send("PAGE_SHOW_HIDE NewPCTransferPage_Show");
                     newPc.Send("STOP_CURRENT_TRANSFER " + newPc.WaitFor("FilesOccupiedResponse"));
                     ServiceProcess.WaitUntil(() => File.Exists(Path.Combine(newPc.Home, "Documents", "a-first.txt")), 20000, "nothing arrived");

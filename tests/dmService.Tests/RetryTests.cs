@@ -11,15 +11,7 @@ namespace dmService.Tests
     {
         private static void PairAndChooseDocuments(PeerPc old, PeerPc newPc)
         {
-            PairingTests.Search(newPc);
-            PairingTests.AssertConnected(newPc, old);
-            newPc.Send("PAGE_SHOW_HIDE NewPCScanPage_Show");
-            newPc.Send("REQUEST_SCAN_START");
-            newPc.WaitFor("RecentFilesInfo");
-            newPc.Send("MIGRATION_METHOD_CHOSEN 0");
-            newPc.Send("FAST_MIGRATION_CHOSEN no|yes|no");
-            newPc.WaitFor("RecentFilesInfo");
-            newPc.WaitFor("FastMigrationChosenResponse");
+            TransferTests.PairAndChoose(old, newPc, "0", "no|yes|no");
             newPc.Send("PAGE_SHOW_HIDE NewPCTransferPage_Show");
         }
 

@@ -19,7 +19,7 @@ namespace dmService.Tests
         /// <summary>
         /// Pairs, scans and chooses the system folders and the settings given (SettingsType flags).
         /// </summary>
-        private static void PairAndChoose(PeerPc old, PeerPc newPc, string settings, string fast = "no|yes|yes")
+        internal static void PairAndChoose(PeerPc old, PeerPc newPc, string settings, string fast = "no|yes|yes")
         {
             PairingTests.Search(newPc);
             PairingTests.AssertConnected(newPc, old);

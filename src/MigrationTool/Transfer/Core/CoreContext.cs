@@ -443,11 +443,11 @@ namespace MigrationTool.Transfer.Core
     }
 
     /// <summary>
-    /// Sessions received on the new PC.
+    /// Sessions by ID.
     /// </summary>
-    public class CoreIncomingSessionsHelper
+    public class CoreSessionsHelper
     {
-        private readonly Dictionary<string, CoreSession> sessions = new Dictionary<string, CoreSession>();
+        protected readonly Dictionary<string, CoreSession> sessions = new Dictionary<string, CoreSession>();
 
         public void Add(CoreSession session)
         {
@@ -455,13 +455,22 @@ namespace MigrationTool.Transfer.Core
                 sessions[session.ID] = session;
         }
 
+        /// <summary>
+        /// The session with this ID, or null.
+        /// </summary>
         public CoreSession GetSession(string sessionId)
         {
             CoreSession session;
             lock (sessions)
                 return sessionId != null && sessions.TryGetValue(sessionId, out session) ? session : null;
         }
+    }
 
+    /// <summary>
+    /// Sessions received on the new PC.
+    /// </summary>
+    public class CoreIncomingSessionsHelper : CoreSessionsHelper
+    {
         /// <summary>
         /// The ID of the session the top item came in, or null.
         /// </summary>
@@ -473,18 +482,11 @@ namespace MigrationTool.Transfer.Core
     }
 
     /// <summary>
-    /// Sessions sent by the old PC.
+    /// Sessions sent by the old PC, and the packs of its retries.
     /// </summary>
-    public class CoreOutGoingSessionHelper
+    public class CoreOutGoingSessionHelper : CoreSessionsHelper
     {
-        private readonly Dictionary<string, CoreSession> sessions = new Dictionary<string, CoreSession>();
         private readonly Dictionary<string, CoreCompressionItem> compressionItems = new Dictionary<string, CoreCompressionItem>();
-
-        public void Add(CoreSession session)
-        {
-            lock (sessions)
-                sessions[session.ID] = session;
-        }
 
         public void Reset()
         {
@@ -492,13 +494,6 @@ namespace MigrationTool.Transfer.Core
                 sessions.Clear();
             lock (compressionItems)
                 compressionItems.Clear();
-        }
-
-        public CoreSession GetSession(string sessionId)
-        {
-            CoreSession session;
-            lock (sessions)
-                return sessionId != null && sessions.TryGetValue(sessionId, out session) ? session : null;
         }
 
         /// <summary>
