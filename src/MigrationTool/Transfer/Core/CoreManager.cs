@@ -66,6 +66,8 @@ namespace MigrationTool.Transfer.Core
                 if (listener != null)
                     return;
                 listener = new TcpListener(IPAddress.Any, PeerPort);
+                // Connections of an earlier run that still linger on the port do not keep it.
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
             }
             Logger.Info("Listening for peers on port {0}", PeerPort);
