@@ -216,11 +216,15 @@ namespace dmService.Tests
             Directory.CreateDirectory(Path.Combine(root, "data"));
             if (prepare != null)
                 prepare(Path.Combine(root, "home"));
-            string script = "mount -t tmpfs tmpfs /tmp && mkdir -p /usr/share/Evritra && mount --bind " + root + "/data /usr/share/Evritra"
+            // The checkout is seen read-only at <root>/repo, so that the PC's own /tmp does not hide it.
+            string repo = root + "/repo";
+            Directory.CreateDirectory(repo);
+            string script = "mount --bind " + ServiceProcess.RepoRoot + " " + repo + " && mount -o remount,bind,ro " + repo
+                + " && mount -t tmpfs tmpfs /tmp && mkdir -p /usr/share/Evritra && mount --bind " + root + "/data /usr/share/Evritra"
                 + (homeSize == null ? "" : " && mount -t tmpfs -o size=" + homeSize + " tmpfs " + root + "/home")
-                + " && export HOME=" + root + "/home MONO_IOMAP=all && mono-service " + ServiceProcess.StartArguments + ServiceProcess.ServiceExe
+                + " && export HOME=" + root + "/home MONO_IOMAP=all && mono-service " + ServiceProcess.StartArguments + repo + "/src/dmService/bin/Debug/net48/dmService.exe"
                 + " >/dev/null 2>&1 & svc=$!; echo $svc > " + root + "/service.pid; for i in $(seq 100); do [ -S /tmp/CoreFxPipe_evritra.dmigration ] && break; sleep 0.1; done;"
-                + " mono " + ServiceProcess.AppExe + " --linger 1; sleep 2; kill -TERM $svc; wait";
+                + " mono " + repo + "/stubs/DesktopApp/bin/Debug/net48/DesktopApp.exe --linger 1; sleep 2; kill -TERM $svc; wait";
             var process = Process.Start(new ProcessStartInfo("unshare", "-m --propagation private sh -c \"" + script + "\"")
             {
                 UseShellExecute = false,
@@ -256,7 +260,14 @@ namespace dmService.Tests
                 Quit();
             base.Dispose();
             if (!keep)
-                Directory.Delete(Root, true);
+            {
+                Directory.Delete(Path.Combine(Root, "home"), true);
+                Directory.Delete(Path.Combine(Root, "data"), true);
+                File.Delete(Path.Combine(Root, "service.pid"));
+                // Not recursive: the checkout's mount point is empty once the PC has ended.
+                Directory.Delete(Path.Combine(Root, "repo"));
+                Directory.Delete(Root);
+            }
         }
     }
 }
