@@ -9,6 +9,12 @@ namespace dmService.Tests
 {
     public class RecoverTests
     {
+        private static string StoreName(string user)
+        {
+            using (var sha = SHA256.Create())
+                return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(user + "|LDM_9D1C1645-88B4-4961-89E6-438D4915DD97")).Select(b => b.ToString("x2"))) + ".db";
+        }
+
         [Fact]
         public void AnInterruptedTransferIsResumedFromItsBackupSession()
         {
@@ -35,28 +41,40 @@ namespace dmService.Tests
                 Assert.Equal("LosingConnection", old.WaitFor("DeviceConnectionStatus"));
                 Assert.Equal("Disconnected", old.WaitFor("DeviceConnectionStatus", 30000));
 
+                // A second stored session, of another old PC.
+                using (var store = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(root, "data", "MigrationAssistant", "Migration", StoreName("user1"))))
+                {
+                    store.Open();
+                    new Mono.Data.Sqlite.SqliteCommand("INSERT INTO sessions SELECT 'other', 'other-pc', custom, file_count, total_size, '0' FROM sessions", store).ExecuteNonQuery();
+                }
+
                 using (var newPc = PeerPc.Start("new", root: root))
                 {
                     // A store that cannot be opened.
-                    string hash;
-                    using (var sha = SHA256.Create())
-                        hash = string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes("baduser|LDM_9D1C1645-88B4-4961-89E6-438D4915DD97")).Select(b => b.ToString("x2")));
-                    Directory.CreateDirectory(Path.Combine(newPc.DataDir, "Migration", hash + ".db"));
+                    Directory.CreateDirectory(Path.Combine(newPc.DataDir, "Migration", StoreName("baduser")));
                     newPc.Send("DATA_TRANSFER_SESSION_ID baduser");
                     Assert.Equal("databaseUnavailable", newPc.WaitFor("BackupSessionHeaders"));
 
                     newPc.Send("DATA_TRANSFER_SESSION_ID user1");
-                    var header = (JObject)JArray.Parse(newPc.WaitFor("BackupSessionHeaders")).Single();
+                    var headers = JArray.Parse(newPc.WaitFor("BackupSessionHeaders"));
+                    Assert.Equal(2, headers.Count);
+                    var header = (JObject)headers.First(session => (string)session["SessionOwnner"] != "other-pc");
                     Assert.Equal(5, (long)header["FileCount"]);
                     File.WriteAllText(Path.Combine(newPc.Home, "Documents", "a-first.txt"), "local");
 
-                    newPc.Send("LOAD_BACKUP_SESSION_TO_RECOVER_CMD " + header["SessionId"]);
+                    // The other old PC's session does not match this one: declining drops it.
+                    newPc.Send("LOAD_BACKUP_SESSION_TO_RECOVER_CMD other");
                     newPc.Send("DATA_TRANSFER_KEY share-key");
                     newPc.Send("PAGE_SHOW_HIDE NewPCDiscoveryPage_Show");
                     newPc.Send("DATA_DISCOVERY_KEY 1234");
                     newPc.Send("UPDATE_REACHABLE_IP_LIST [16777343]");
                     newPc.Send("SEARCH_BACKUP_SESSION_IN_DATABASE");
-                    Assert.Equal("matched", newPc.WaitFor("ValidateTargetBackupSessionResult"));
+                    Assert.Equal("unmatched", newPc.WaitFor("ValidateTargetBackupSessionResult"));
+                    newPc.Send("TRANSFER_JUDGE_BACKUPSESSION_MATCHED_RESULT no");
+                    newPc.Send("DATA_TRANSFER_SESSION_ID user1");
+                    Assert.Equal((string)header["SessionId"], (string)JArray.Parse(newPc.WaitFor("BackupSessionHeaders")).Single()["SessionId"]);
+
+                    newPc.Send("LOAD_BACKUP_SESSION_TO_RECOVER_CMD " + header["SessionId"]);
                     newPc.Send("PAGE_SHOW_HIDE NewPCScanPage_Show");
                     newPc.Send("REQUEST_SCAN_START");
                     newPc.WaitFor("RecentFilesInfo");
