@@ -75,7 +75,7 @@ namespace DataMigration.ViewModel.Module
                 group = new RecentFileTransferItemEx { Category = coreItem.Category };
                 m_RecentFiles.Add(group);
             }
-            foreach (var file in Files(coreItem))
+            foreach (var file in coreItem.Files())
             {
                 group.Files[file.ID] = file;
                 m_TotalBytes += file.Length;
@@ -92,12 +92,6 @@ namespace DataMigration.ViewModel.Module
             m_TransferredBytes += size;
             Progresss = m_TotalBytes == 0 ? 100 : (int)(m_TransferredBytes * 100 / m_TotalBytes);
             m_Messenger.Send<LDMModule>(this, "Token_NewPCTransferViewModel_Progress");
-        }
-
-        private static IEnumerable<CoreItemInfo> Files(CoreItemInfo item)
-        {
-            var directory = item as CoreDirectoryInfo;
-            return directory == null ? new[] { item } : directory.Children.SelectMany(Files);
         }
 
         public override bool OnCmdReceived(CoreContext context, string messageid, int cmd, string param)

@@ -102,6 +102,14 @@ namespace MigrationTool.Transfer.Core
             return Status == CoreItemStatus.Finished;
         }
 
+        /// <summary>
+        /// The files of the item: itself, or a folder's files at any depth.
+        /// </summary>
+        public virtual IEnumerable<CoreItemInfo> Files()
+        {
+            return new[] { this };
+        }
+
         public virtual long GetNoneTransferedItemSize()
         {
             return Status == CoreItemStatus.Finished ? 0 : Length;
@@ -172,6 +180,11 @@ namespace MigrationTool.Transfer.Core
         public override long GetNoneTransferedItemSize()
         {
             return Children == null ? base.GetNoneTransferedItemSize() : Children.Sum(child => child.GetNoneTransferedItemSize());
+        }
+
+        public override IEnumerable<CoreItemInfo> Files()
+        {
+            return Children == null ? Enumerable.Empty<CoreItemInfo>() : Children.SelectMany(child => child.Files());
         }
     }
 }

@@ -84,7 +84,7 @@ namespace MigrationTool.Transfer.Helper
                 }
             }
             foreach (var directory in items.Values.OfType<CoreDirectoryInfo>())
-                directory.FileCount = Files(directory).Count();
+                directory.FileCount = directory.Files().Count();
             CoreItemInfoList = items.Values.Where(item => item.Parent == null && item.Category != CoreCategoryType.Settings && !item.IsAllSuccessful()).ToList();
         }
 
@@ -120,12 +120,6 @@ namespace MigrationTool.Transfer.Helper
                 m_Session = null;
                 TransferSessionBackupService.Instance.DropSession(recovered.SessionId);
             }
-        }
-
-        private static IEnumerable<CoreItemInfo> Files(CoreItemInfo item)
-        {
-            var directory = item as CoreDirectoryInfo;
-            return directory == null ? new[] { item } : directory.Children.SelectMany(Files);
         }
     }
 
