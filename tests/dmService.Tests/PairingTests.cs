@@ -24,6 +24,7 @@ namespace dmService.Tests
             old.Send("DATA_TRANSFER_KEY share-key");
             old.Send("DATA_DISCOVERY_KEY " + pin);
             old.Send("PAGE_SHOW_HIDE OldPCDiscoveryPage_Show");
+            ServiceProcess.WaitUntil(() => old.Log().Contains("Listening for peers"), 20000, "the old PC does not listen");
             return old;
         }
 

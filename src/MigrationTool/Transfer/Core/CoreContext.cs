@@ -160,7 +160,8 @@ namespace MigrationTool.Transfer.Core
                 m_Requests[id] = waiter;
             request["RequestId"] = id;
             Send(request);
-            bool answered = waiter.Task.Wait(timeoutMilliseconds);
+            // A link lost before the waiter was there gets no answer: it is not waited for.
+            bool answered = Status == CoreContextStatus.Connected && waiter.Task.Wait(timeoutMilliseconds);
             lock (m_Requests)
                 m_Requests.Remove(id);
             answer = answered ? waiter.Task.Result.Key : null;
