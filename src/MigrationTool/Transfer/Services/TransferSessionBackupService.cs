@@ -162,16 +162,18 @@ namespace MigrationTool.Transfer.Services
                 TotalSize = items.Where(item => !(item is CoreDirectoryInfo)).Sum(item => item.Length)
             };
             m_CurrentSessionId = sessionId;
+            // The items' states as they are now: the download that follows changes them.
+            var rows = items.Select(item => new object[]
+            {
+                "@session", sessionId, "@id", item.ID, "@parent", item.Parent == null ? null : item.Parent.ID, "@category", (int)item.Root.Category,
+                "@fullName", item.FullName, "@name", item.Name, "@directory", item is CoreDirectoryInfo ? 1 : 0, "@length", item.Length, "@status", (int)item.Status
+            }).ToList();
             Write(connection =>
             {
                 Run(connection, "INSERT OR REPLACE INTO sessions VALUES (@id, @owner, @custom, @count, @size, @created)",
                     "@id", sessionId, "@owner", owner, "@custom", custom ? 1 : 0, "@count", header.FileCount, "@size", header.TotalSize, "@created", DateTime.UtcNow.ToString("o"));
-                foreach (var item in items)
-                {
-                    Run(connection, "INSERT OR REPLACE INTO items VALUES (@session, @id, @parent, @category, @fullName, @name, @directory, @length, @status)",
-                        "@session", sessionId, "@id", item.ID, "@parent", item.Parent == null ? null : item.Parent.ID, "@category", (int)item.Root.Category,
-                        "@fullName", item.FullName, "@name", item.Name, "@directory", item is CoreDirectoryInfo ? 1 : 0, "@length", item.Length, "@status", (int)item.Status);
-                }
+                foreach (var row in rows)
+                    Run(connection, "INSERT OR REPLACE INTO items VALUES (@session, @id, @parent, @category, @fullName, @name, @directory, @length, @status)", row);
             });
             return header;
         }
