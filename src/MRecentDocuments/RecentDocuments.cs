@@ -110,7 +110,10 @@ namespace MRecentDocuments
                 .OrderBy(entry => entry.Name, StringComparer.Ordinal);
         }
 
-        private static CoreItemInfo ToItem(FileSystemInfo entry, CoreCategoryType category, CoreItemInfo parent)
+        /// <summary>
+        /// The item of a file or (with its tree) a folder.
+        /// </summary>
+        internal static CoreItemInfo ToItem(FileSystemInfo entry, CoreCategoryType category, CoreItemInfo parent)
         {
             CoreItemInfo item;
             var directory = entry as DirectoryInfo;
@@ -120,7 +123,7 @@ namespace MRecentDocuments
                 var children = Entries(directory).Select(child => ToItem(child, category, folder)).ToList();
                 folder.Children = children;
                 folder.Length = children.Sum(child => child.Length);
-                folder.FileCount = children.Sum(child => child is CoreDirectoryInfo ? ((CoreDirectoryInfo)child).FileCount : 1);
+                folder.FileCount = folder.Files().Count();
                 folder.SubFolderCount = children.Count(child => child is CoreDirectoryInfo);
                 item = folder;
             }

@@ -165,9 +165,7 @@ namespace MigrationTool.Transfer.Core
             lock (m_Requests)
                 m_Requests.Remove(id);
             answer = answered ? waiter.Task.Result.Key : null;
-            if (answer == null)
-                return null;
-            return answered ? waiter.Task.Result.Value : null;
+            return answer == null ? null : waiter.Task.Result.Value;
         }
 
         internal void SetStatus(CoreContextStatus status)
@@ -498,17 +496,12 @@ namespace MigrationTool.Transfer.Core
         }
 
         /// <summary>
-        /// Whether a session offers the item with this ID.
+        /// Whether a session offers the file with this ID.
         /// </summary>
         public bool Offers(string id)
         {
             lock (sessions)
-                return sessions.Values.Any(session => Contains(session.TopItems, id));
-        }
-
-        private static bool Contains(IEnumerable<CoreItemInfo> items, string id)
-        {
-            return items.Any(item => item.ID == id || item is CoreDirectoryInfo && Contains(((CoreDirectoryInfo)item).Children, id));
+                return sessions.Values.Any(session => session.TopItems.SelectMany(item => item.Files()).Any(file => file.ID == id));
         }
 
         public void AddCompressionItem(CoreCompressionItem item)

@@ -167,7 +167,7 @@ namespace MigrationTool.Transfer.Core
             {
                 copy.Children = Children.Where(child => child.Checked != false).Select(child => child.Clone(copy)).ToList();
                 copy.Length = copy.Children.Sum(child => child.Length);
-                copy.FileCount = copy.Children.Sum(child => child is CoreDirectoryInfo ? ((CoreDirectoryInfo)child).FileCount : 1);
+                copy.FileCount = copy.Files().Count();
             }
             return copy;
         }

@@ -7,6 +7,7 @@ using DataMigration.Model;
 using DMigration.NamedPipeProtocol;
 using MigrationTool.Transfer.Download;
 using MigrationTool.Transfer.Services;
+using MRecentDocuments;
 
 namespace MigrationTool.Transfer.Helper
 {
@@ -17,18 +18,8 @@ namespace MigrationTool.Transfer.Helper
         /// </summary>
         public static IEnumerable<CoreItemInfo> ConverterToCoreItemInfo(string[] files, CoreItemInfo parent)
         {
-            var items = files.Where(File.Exists).Select(file => new FileInfo(file)).Select(file => (CoreItemInfo)new CoreFileInfo
-            {
-                ID = file.FullName,
-                FullName = file.FullName,
-                Name = file.Name,
-                DisplayName = file.Name,
-                Type = CoreItemType.COREFILE,
-                Length = file.Length,
-                LastWriteTime = file.LastWriteTime,
-                Parent = parent,
-                Checked = true
-            }).ToList();
+            var items = files.Where(File.Exists).Select(file => RecentDocuments.ToItem(new FileInfo(file), CoreCategoryType.Unknown, parent)).ToList();
+            items.ForEach(item => item.Checked = true);
             return items.Count == 0 ? null : items;
         }
     }
