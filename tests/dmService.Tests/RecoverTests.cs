@@ -22,6 +22,7 @@ namespace dmService.Tests
             {
                 File.WriteAllText(Path.Combine(home, "Documents", "a-first.txt"), "first");
                 File.WriteAllText(Path.Combine(home, "Documents", "z.txt"), "last");
+                File.WriteAllText(Path.Combine(home, "Documents", "zz-gone.txt"), "gone");
                 using (var big = File.Create(Path.Combine(home, "Documents", "big.bin")))
                     big.SetLength(512L << 20);
             }))
@@ -40,6 +41,8 @@ namespace dmService.Tests
                 }
                 Assert.Equal("LosingConnection", old.WaitFor("DeviceConnectionStatus"));
                 Assert.Equal("Disconnected", old.WaitFor("DeviceConnectionStatus", 30000));
+                string gone = Path.Combine(old.Home, "Documents", "zz-gone.txt");
+                File.Move(gone, gone + ".away");
 
                 // A second stored session, of another old PC.
                 using (var store = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(root, "data", "MigrationAssistant", "Migration", StoreName("user1"))))
@@ -59,7 +62,7 @@ namespace dmService.Tests
                     var headers = JArray.Parse(newPc.WaitFor("BackupSessionHeaders"));
                     Assert.Equal(2, headers.Count);
                     var header = (JObject)headers.First(session => (string)session["SessionOwnner"] != "other-pc");
-                    Assert.Equal(5, (long)header["FileCount"]);
+                    Assert.Equal(6, (long)header["FileCount"]);
                     File.WriteAllText(Path.Combine(newPc.Home, "Documents", "a-first.txt"), "local");
 
                     // The other old PC's session does not match this one: declining drops it.
@@ -81,12 +84,22 @@ namespace dmService.Tests
                     newPc.Send("BACKUP_SESSION_CHOSEN_TO_RECOVER");
                     Assert.Equal("yes", newPc.WaitFor("ReportLoadBackupSessionResult"));
                     newPc.Send("PAGE_SHOW_HIDE NewPCTransferPage_Show");
-                    Assert.Equal("true", newPc.WaitFor("TransferFinished", 60000));
+                    Assert.Equal("false", newPc.WaitFor("TransferFinished", 60000));
+                    newPc.Send("PAGE_SHOW_HIDE NewPCTransferResultPage_Show");
+                    Assert.Equal(gone, (string)JArray.Parse(newPc.WaitFor("TransferResult")).Single());
+                    newPc.Send("DATA_TRANSFER_SESSION_ID user1");
+                    Assert.Single(JArray.Parse(newPc.WaitFor("BackupSessionHeaders")));
+
+                    // The file is back: the retry brings it and the session, all done, is dropped.
+                    File.Move(gone + ".away", gone);
+                    newPc.Send("RETRY_COPY_SESSION_ID");
+                    Assert.Equal("true", newPc.WaitFor("TransferFinished", 30000));
 
                     Assert.Equal("local", File.ReadAllText(Path.Combine(newPc.Home, "Documents", "a-first.txt")));
                     Assert.Equal(512L << 20, new FileInfo(Path.Combine(newPc.Home, "Documents", "big.bin")).Length);
                     Assert.Equal("hello", File.ReadAllText(Path.Combine(newPc.Home, "Documents", "sub", "a.txt")));
                     Assert.Equal("last", File.ReadAllText(Path.Combine(newPc.Home, "Documents", "z.txt")));
+                    Assert.Equal("gone", File.ReadAllText(Path.Combine(newPc.Home, "Documents", "zz-gone.txt")));
 
                     // Every file done: the session is dropped.
                     newPc.Send("DATA_TRANSFER_SESSION_ID user1");

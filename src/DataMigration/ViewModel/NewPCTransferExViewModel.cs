@@ -901,6 +901,8 @@ namespace DataMigration.ViewModel
                     PublicData.Instance.LastBackupSession = null;
 
                     Dictionary<string, string> dict = JsonHelper.FromJson<Dictionary<string, string>>(param);
+                    foreach (var item in RecoverSessionHelper.Instance.CoreItemInfoList)
+                        m_Modules.Cast<Module.LDMModule>().First(module => module.Matched(item)).OnItemListReceived(CurrentContext, item);
                     RecoverSessionHelper.Instance.OnRemoteReadyForRecoverSession(CurrentContext, dict);
                     return;
                 case (Int32)TransferCmd.ListFilesForCustomization:

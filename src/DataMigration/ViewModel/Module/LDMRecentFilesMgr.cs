@@ -65,7 +65,8 @@ namespace DataMigration.ViewModel.Module
         }
 
         /// <summary>
-        /// The files of a received item join the group of its category.
+        /// The files of a received item join the group of its category; those done already (of a
+        /// recovered session) count as transferred.
         /// </summary>
         public override void OnItemListReceived(CoreContext context, CoreItemInfo coreItem)
         {
@@ -79,6 +80,8 @@ namespace DataMigration.ViewModel.Module
             {
                 group.Files[file.ID] = file;
                 m_TotalBytes += file.Length;
+                if (file.IsAllSuccessful())
+                    m_TransferredBytes += file.Length;
             }
             Finished = false;
             TransferFinished = false;

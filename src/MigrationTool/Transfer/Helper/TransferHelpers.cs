@@ -5,7 +5,6 @@ using System.Linq;
 using MigrationTool.Transfer.Core;
 using DataMigration.Model;
 using DMigration.NamedPipeProtocol;
-using MigrationTool.Transfer.Download;
 using MigrationTool.Transfer.Services;
 using MRecentDocuments;
 
@@ -32,11 +31,6 @@ namespace MigrationTool.Transfer.Helper
     {
         private static readonly RecoverSessionHelper instance = new RecoverSessionHelper();
         private BackupSessionHeader m_Session;
-
-        private RecoverSessionHelper()
-        {
-            DownloadManager.Instance.OnTransferSessionFinish += OnTransferSessionFinish;
-        }
 
         public static RecoverSessionHelper Instance
         {
@@ -93,24 +87,20 @@ namespace MigrationTool.Transfer.Helper
         }
 
         /// <summary>
-        /// The old PC offers the items again (path → its item ID): those it has are downloaded.
+        /// The old PC offers the items again (path → its item ID): those it has are downloaded, the
+        /// files of the others fail. The session becomes the current transfer's, which drops it once
+        /// every file is done.
         /// </summary>
         public void OnRemoteReadyForRecoverSession(CoreContext context, Dictionary<string, string> correlation)
         {
             var items = CoreItemInfoList.Where(item => correlation.ContainsKey(item.FullName)).ToList();
             context.IncomingSessionsHelper.Add(new CoreSession { ID = m_Session.SessionId, TopItems = items });
             TransferSessionBackupService.Instance.ResumeSession(m_Session.SessionId);
+            foreach (var file in CoreItemInfoList.Except(items).SelectMany(item => item.Files()))
+                context.SetItemStatus(file, CoreItemStatus.Failed);
+            m_Session.IsRecover = false;
+            PublicData.Instance.LastBackupSession = m_Session;
             context.DownloadManager.CreateTransferSession(items);
-        }
-
-        private void OnTransferSessionFinish(TransferSession session)
-        {
-            var recovered = m_Session;
-            if (recovered != null && session != null && CoreItemInfoList.All(item => item.IsAllSuccessful()))
-            {
-                m_Session = null;
-                TransferSessionBackupService.Instance.DropSession(recovered.SessionId);
-            }
         }
     }
 
