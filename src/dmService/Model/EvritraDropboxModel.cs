@@ -33,7 +33,25 @@ namespace dmService.Model
             DropboxAgent.Instance.Launch();
         }
 
-        public InstallPhase Phase { get; private set; }
+        private InstallPhase m_Phase;
+
+        /// <summary>
+        /// The install on both PCs: Installing while either installs, Finished once this PC has
+        /// finished and the old PC's client is signed in, Failed when this PC's install failed.
+        /// </summary>
+        public InstallPhase Phase
+        {
+            get
+            {
+                // Not reported yet (null) reads as NotInstalled.
+                DropboxAgent.DropboxInstallStatus oldPC;
+                Enum.TryParse(OldPCStatus, out oldPC);
+                if (m_Phase == InstallPhase.Failed || m_Phase == InstallPhase.Finished && oldPC == DropboxAgent.DropboxInstallStatus.LoginSucceeded)
+                    return m_Phase;
+                return m_Phase == InstallPhase.NotStarted && oldPC != DropboxAgent.DropboxInstallStatus.Installing ? m_Phase : InstallPhase.Installing;
+            }
+            private set { m_Phase = value; }
+        }
 
         public string Token { get; set; }
 
