@@ -69,18 +69,29 @@ namespace MRecentDocuments
         /// </summary>
         public static void GetItems(CoreCategoryType category, Action<IEnumerable<CoreItemInfo>> onCompleted)
         {
+            ScanInBackground(() => Scan(category), onCompleted);
+        }
+
+        /// <summary>
+        /// As GetItems: one item per drive, the tree of its root folder.
+        /// </summary>
+        public static void GetItemsEx(string[] drives, CoreCategoryType category, Action<IEnumerable<CoreItemInfo>> onCompleted)
+        {
+            ScanInBackground(() => drives.Select(drive => ToItem(new DirectoryInfo(drive), category, null)).ToList(), onCompleted);
+        }
+
+        /// <summary>
+        /// Runs the scan on a pool thread; its items reach onCompleted unless AbortCapture came meanwhile.
+        /// </summary>
+        private static void ScanInBackground(Func<List<CoreItemInfo>> scan, Action<IEnumerable<CoreItemInfo>> onCompleted)
+        {
             int round = s_ScanRound;
             ThreadPool.QueueUserWorkItem(state =>
             {
-                var items = Scan(category);
+                var items = scan();
                 if (round == s_ScanRound)
                     onCompleted(items);
             });
-        }
-
-        public static void GetItemsEx(string[] drives, CoreCategoryType category, Action<IEnumerable<CoreItemInfo>> onCompleted)
-        {
-            throw new NotImplementedException("Scan and choose: fast and custom migration, sizes, free space, battery, speed test");
         }
 
         public static DateTime GetLastWritenTime(CoreCategoryType category)

@@ -49,11 +49,6 @@ namespace MigrationPipe
             return new CommandMessage((int)o["Type"], o["Args"] ?? JValue.CreateNull());
         }
 
-        public override string ToString()
-        {
-            return Encode();
-        }
-
         private static JToken Parse(string json)
         {
             using (var reader = new JsonTextReader(new StringReader(json)))

@@ -37,11 +37,6 @@ namespace MigrationPipe
         /// <summary>Set by the server's pre-connect check; a client left at false is refused.</summary>
         public bool IsConnectionAllowed { get; set; }
 
-        public bool IsClosed
-        {
-            get { return closed; }
-        }
-
         /// <summary>Reads messages and hands each to onMessage until the client closes the pipe or
         /// Close is called. Blocks the calling thread.</summary>
         public void ReadMessages(Action<TRead> onMessage)

@@ -45,6 +45,8 @@ namespace dmService.Tests
                 newPc.Send("RETRY_COPY_SESSION_ID");
                 newPc.Send("RETRY_COPY_ABORT");
                 Assert.Equal("false", newPc.WaitFor("TransferFinished", 30000));
+                // The aborted retry's end is reported once.
+                Assert.Throws<TimeoutException>(() => newPc.WaitFor("TransferFinished", 3000));
 
                 newPc.Send("RETRY_COPY_SESSION_ID");
                 Assert.Equal("true", newPc.WaitFor("TransferFinished", 30000));

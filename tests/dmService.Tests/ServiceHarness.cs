@@ -170,7 +170,7 @@ namespace dmService.Tests
     }
 
     /// <summary>
-    /// One PC of two on this machine (DESIGN.md): a service and its app stand-in in a mount namespace
+    /// One PC of two on this machine (README, "Two PCs on one machine"): a service and its app stand-in in a mount namespace
     /// of their own, with their own HOME and /tmp; the service's data folder is Data.
     /// </summary>
     internal sealed class PeerPc : AppClient
