@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -30,10 +29,9 @@ namespace dmService.Tests
                 newPc.Send("PAGE_SHOW_HIDE NewPCCloudGuidePage_Show");
                 newPc.Send("RETRY_INSTALL_DROPBOXCLIENT");
                 // While the old PC is stopped it reports nothing: the new PC's own install ends, the app is not told Finished.
-                string oldService = File.ReadAllText(Path.Combine(old.Root, "service.pid")).Trim();
-                Process.Start("kill", "-STOP " + oldService).WaitForExit();
+                old.Signal("STOP");
                 Assert.Throws<TimeoutException>(() => { while (newPc.WaitFor("DropboxInstallStatus", 4000) != "Finished") { } });
-                Process.Start("kill", "-CONT " + oldService).WaitForExit();
+                old.Signal("CONT");
                 while (newPc.WaitFor("DropboxInstallStatus", 20000) != "Finished")
                 {
                 }

@@ -236,11 +236,19 @@ namespace dmService.Tests
         }
 
         /// <summary>
+        /// Sends the signal (e.g. "STOP", "CONT") to the service.
+        /// </summary>
+        public void Signal(string signal)
+        {
+            Process.Start("kill", "-" + signal + " " + File.ReadAllText(Path.Combine(Root, "service.pid")).Trim()).WaitForExit();
+        }
+
+        /// <summary>
         /// Stops the service (SIGTERM) and leaves the app; the PC's folders stay for a restart.
         /// </summary>
         public void StopService()
         {
-            Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(Root, "service.pid")).Trim()).WaitForExit();
+            Signal("TERM");
             Process.WaitForExit(20000);
             keep = true;
         }
