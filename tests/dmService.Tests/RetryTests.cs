@@ -9,9 +9,9 @@ namespace dmService.Tests
 {
     public class RetryTests
     {
-        private static void PairAndChooseDocuments(PeerPc old, PeerPc newPc)
+        private static void PairAndChooseDocuments(PeerPc old, PeerPc newPc, Action connected = null)
         {
-            TransferTests.PairAndChoose(old, newPc, "0", "no|yes|no");
+            TransferTests.PairAndChoose(old, newPc, "0", "no|yes|no", connected);
             newPc.Send("PAGE_SHOW_HIDE NewPCTransferPage_Show");
         }
 
@@ -28,7 +28,13 @@ namespace dmService.Tests
             }))
             using (var newPc = PeerPc.Start("new"))
             {
-                PairAndChooseDocuments(old, newPc);
+                // A retry before any transfer has nothing to retry: no answer, and nothing left behind to report the transfer's end.
+                PairAndChooseDocuments(old, newPc, () =>
+                {
+                    newPc.Send("PAGE_SHOW_HIDE NewPCTransferResultPage_Show");
+                    Assert.Equal("[]", newPc.WaitFor("TransferResult"));
+                    newPc.Send("RETRY_COPY_SESSION_ID");
+                });
                 string pst = Path.Combine(old.Home, "Documents", "mail.pst");
                 string lateFile = Path.Combine(old.Home, "Documents", "late.bin");
                 using (File.Open(pst, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -37,6 +43,7 @@ namespace dmService.Tests
                     File.Move(lateFile, lateFile + ".away");
                     newPc.Send("STOP_CURRENT_TRANSFER " + occupied);
                     Assert.Equal("false", newPc.WaitFor("TransferFinished", 30000));
+                    Assert.Throws<TimeoutException>(() => newPc.WaitFor("TransferFinished", 3000));
                 }
                 File.Move(lateFile + ".away", lateFile);
 

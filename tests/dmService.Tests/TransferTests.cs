@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -19,10 +20,12 @@ namespace dmService.Tests
         /// <summary>
         /// Pairs, scans and chooses the system folders and the settings given (SettingsType flags).
         /// </summary>
-        internal static void PairAndChoose(PeerPc old, PeerPc newPc, string settings, string fast = "no|yes|yes")
+        internal static void PairAndChoose(PeerPc old, PeerPc newPc, string settings, string fast = "no|yes|yes", Action connected = null)
         {
             PairingTests.Search(newPc);
             PairingTests.AssertConnected(newPc, old);
+            if (connected != null)
+                connected();
             newPc.Send("PAGE_SHOW_HIDE NewPCScanPage_Show");
             newPc.Send("REQUEST_SCAN_START");
             newPc.WaitFor("RecentFilesInfo");

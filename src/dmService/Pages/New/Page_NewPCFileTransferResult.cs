@@ -67,7 +67,7 @@ namespace dmService.Pages.New
 
         /// <summary>
         /// Retries the files that failed: they go back to None (so the backup session learns it)
-        /// and ResumeFailedTask sends them again; the app is told when the retry ends.
+        /// and ResumeFailedTask sends them again; the app is told when a started retry ends.
         /// </summary>
         public void OnReceiveCreateRetrySession(object args)
         {
@@ -81,8 +81,12 @@ namespace dmService.Pages.New
                     context.SetItemStatus(group.Files[id], CoreItemStatus.None);
             }
             PublicData.Instance.RetrySession = true;
-            viewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
-            viewModel.PropertyChanged += TransferViewModel_PropertyChanged;
+            // The end is awaited only once a retry session starts: with nothing to retry no Finished comes.
+            viewModel.ResumeFailedTaskEventObserver = () =>
+            {
+                viewModel.PropertyChanged -= TransferViewModel_PropertyChanged;
+                viewModel.PropertyChanged += TransferViewModel_PropertyChanged;
+            };
             viewModel.ResumeFailedTaskCommand.Execute(null);
         }
 
