@@ -48,6 +48,7 @@ namespace MigrationPipe
 
         public void Stop()
         {
+            Thread running;
             lock (sync)
             {
                 stopping = true;
@@ -57,8 +58,12 @@ namespace MigrationPipe
                     server.Dispose();   // ends a waiting WaitForConnection or a blocked read
                 server = null;
                 client = null;
+                running = thread;
                 thread = null;
             }
+            // The pipe's thread ends (and logs it) before a stopping service exits.
+            if (running != null)
+                running.Join(5000);
         }
 
         /// <summary>Sends a message to the connected client; args is a string, null, or an object sent as

@@ -76,6 +76,25 @@ namespace dmService.Tests
             }
         }
 
+        [Fact]
+        public void AChosenSettingTheOldPcLacksSpoilsNoSettingOfTheNewPc()
+        {
+            using (var old = PairingTests.StartOldPc())
+            using (var newPc = PeerPc.Start("new", home =>
+            {
+                Directory.CreateDirectory(Path.Combine(home, ".config", "Evritra", "Settings"));
+                File.WriteAllText(Path.Combine(home, ".config", "Evritra", "Settings", "wallpaper.xml"), "<mine/>");
+            }))
+            {
+                // Wallpaper and time zone: the old PC has no wallpaper.xml to compress.
+                PairAndChoose(old, newPc, "5");
+                StartDownload(newPc);
+                Assert.Equal("true", newPc.WaitFor("TransferFinished", 30000));
+                Assert.Equal("hello", File.ReadAllText(Path.Combine(newPc.Home, "Documents", "sub", "a.txt")));
+                Assert.Equal("<mine/>", File.ReadAllText(Path.Combine(newPc.Home, ".config", "Evritra", "Settings", "wallpaper.xml")));
+            }
+        }
+
         private static string StartDownload(PeerPc newPc)
         {
             newPc.Send("PAGE_SHOW_HIDE NewPCTransferPage_Show");

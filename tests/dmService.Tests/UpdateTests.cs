@@ -30,7 +30,7 @@ namespace dmService.Tests
         /// <summary>
         /// A static HTTP server on 127.0.0.1 with the manifest and the package (the UpdateServerUrl setting).
         /// </summary>
-        private static HttpListener ServeUpdate(string package)
+        private static HttpListener ServeUpdate(string package, string packageAddr = "http://127.0.0.1:48621/update/setup.exe")
         {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:48621/update/");
@@ -43,7 +43,7 @@ namespace dmService.Tests
                     try { context = listener.GetContext(); }
                     catch (Exception) { return; }
                     var body = context.Request.Url.AbsolutePath.EndsWith("manifest.json")
-                        ? System.Text.Encoding.UTF8.GetBytes("{\"Version\":\"9.0.0\",\"UpdatePackageAddr\":\"http://127.0.0.1:48621/update/setup.exe\"}")
+                        ? System.Text.Encoding.UTF8.GetBytes("{\"Version\":\"9.0.0\",\"UpdatePackageAddr\":\"" + packageAddr + "\"}")
                         : File.ReadAllBytes(package);
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
@@ -76,8 +76,12 @@ namespace dmService.Tests
                     app.Send("SERVICECOMMUNICATION_CHECKUPDATE_CMD");
                     Assert.Contains("\"IsUpdationRequired\":true", app.WaitFor("NewVersionChecked"));
 
+                    // A download that fails leaves nothing behind that a later one would launch.
+                    app.Send("UPDATE_FROM_SERVER http://127.0.0.1:48622/update/setup.exe");
+                    Assert.Contains("\"updateState\":3", app.WaitFor("UpdateDownloadStatus"));
                     app.Send("UPDATE_FROM_SERVER http://127.0.0.1:48621/update/setup.exe");
                     app.WaitFor("SoftwareUpdate");
+                    Assert.Throws<TimeoutException>(() => app.WaitFor("SoftwareUpdate", 2000));
                     ServiceProcess.WaitUntil(() => File.Exists(marker), 20000, "the installer was not launched");
                     Assert.Equal("/IMC=True", File.ReadAllText(marker));
                     Assert.True(File.Exists(Path.Combine(ServiceProcess.DataDir, "Update", "setup.exe")));
@@ -101,6 +105,27 @@ namespace dmService.Tests
                 ServiceProcess.WaitUntil(() => ServiceProcess.Log().Contains("without evritra sigature"), 20000, "no signature check");
                 Thread.Sleep(1000);
                 Assert.False(File.Exists(unsignedMarker));
+            }
+        }
+
+        [Fact]
+        public void APackageAddressWithoutAFileNameLeavesTheServiceRunning()
+        {
+            var server = ServeUpdate(null, "http://127.0.0.1:48621/update/");
+            try
+            {
+                using (ServiceProcess.Start())
+                using (var app = new AppClient())
+                {
+                    ServiceProcess.WaitUntil(() => ServiceProcess.Log().Contains("ArgumentNullException"), 20000, "no update check");
+                    Thread.Sleep(1000);
+                    app.Send("REQUEST_ONLINE_USERNAME");
+                    Assert.Equal(System.Environment.UserName, app.WaitFor("REQUEST_ONLINE_USERNAME"));
+                }
+            }
+            finally
+            {
+                server.Close();
             }
         }
     }

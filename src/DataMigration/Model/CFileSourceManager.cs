@@ -741,6 +741,12 @@ namespace DataMigration.Model
                 resp.Code = 111;
                 return;
             }
+            // A category whose scan produced no list holds no item to select.
+            if (categoryInfo.FileList == null)
+            {
+                resp.Code = 2;
+                return;
+            }
 
             // Selecting the category ID sets every top-level entry. This path leaves resp.Checked
             // unset.

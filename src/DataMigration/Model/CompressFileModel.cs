@@ -38,7 +38,7 @@ namespace DataMigration.Model
         {
             //Read file name
             var bytes = new byte[sizeof(int)];
-            if (zipStream.Read(bytes, 0, sizeof(int)) < sizeof(int))
+            if (!ReadFully(zipStream, bytes))
                 return false;
 
             int length = BitConverter.ToInt32(bytes, 0);
@@ -46,7 +46,8 @@ namespace DataMigration.Model
             var sb = new StringBuilder();
             for (int i = 0; i < length; i++)
             {
-                zipStream.Read(bytes, 0, sizeof(char));
+                if (!ReadFully(zipStream, bytes))
+                    return false;
                 char c = BitConverter.ToChar(bytes, 0);
                 sb.Append(c);
             }
@@ -57,7 +58,8 @@ namespace DataMigration.Model
 
             //Read file content count
             bytes = new byte[sizeof(int)];
-            zipStream.Read(bytes, 0, sizeof(int));
+            if (!ReadFully(zipStream, bytes))
+                return false;
             length = BitConverter.ToInt32(bytes, 0);
 
             //Read file content
@@ -69,6 +71,11 @@ namespace DataMigration.Model
                 if (read <= 0)
                     break;
                 offset += read;
+            }
+            if (offset < length)
+            {
+                Logger.Error("DecompressFile: the archive ends inside {0}", sFileName);
+                return false;
             }
 
             string sFile = Path.Combine(sDir, sFileName);
@@ -92,6 +99,22 @@ namespace DataMigration.Model
                 fs.Write(bytes, 0, length);
             }
 
+            return true;
+        }
+
+        /// <summary>
+        /// Fills the buffer; false when the stream ends first (a read may return fewer bytes than asked).
+        /// </summary>
+        private static bool ReadFully(Stream stream, byte[] buffer)
+        {
+            int offset = 0;
+            while (offset < buffer.Length)
+            {
+                int read = stream.Read(buffer, offset, buffer.Length - offset);
+                if (read <= 0)
+                    return false;
+                offset += read;
+            }
             return true;
         }
 
@@ -134,6 +157,9 @@ namespace DataMigration.Model
             catch (Exception ex)
             {
                 Logger.Error("CompressDirectory error: {0}", ex.Message);
+                // An archive that could not be completed is left empty: its reader takes that as no archive.
+                if (File.Exists(sOutFile))
+                    File.WriteAllBytes(sOutFile, new byte[0]);
             }
         }
 
@@ -175,6 +201,9 @@ namespace DataMigration.Model
             catch (Exception ex)
             {
                 Logger.Error("CompressDirectory error: {0}", ex.Message);
+                // An archive that could not be completed is left empty: its reader takes that as no archive.
+                if (File.Exists(sOutFile))
+                    File.WriteAllBytes(sOutFile, new byte[0]);
             }
         }
 
@@ -219,10 +248,13 @@ namespace DataMigration.Model
             {
                 try
                 {
-                    GZipStream zipStream = new GZipStream(fsIn, CompressionMode.Decompress, true);
-
-                    while (DecompressFile(sDir, zipStream, progress))
+                    // A retry starts again at the beginning of the archive.
+                    fsIn.Position = 0;
+                    using (GZipStream zipStream = new GZipStream(fsIn, CompressionMode.Decompress, true))
                     {
+                        while (DecompressFile(sDir, zipStream, progress))
+                        {
+                        }
                     }
                     retryCount = 100;
                 }

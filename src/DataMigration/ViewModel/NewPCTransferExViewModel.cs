@@ -216,6 +216,8 @@ namespace DataMigration.ViewModel
                             }
                         }
                     }
+                    foreach (var process in processes)
+                        process.Dispose();
                 }
                 Thread.Sleep(1500);       
             }
@@ -356,6 +358,7 @@ namespace DataMigration.ViewModel
         public override void Cleanup()
         {
             UnregisterMessages();
+            GlobalEvents.Instance.PipeDisconnected -= this.Instance_PipeDisconnected;
 
             base.Cleanup();
         }

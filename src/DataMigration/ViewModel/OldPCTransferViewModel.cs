@@ -103,6 +103,8 @@ namespace DataMigration.ViewModel
 
                         }
                     }
+                    foreach (var process in ojb)
+                        process.Dispose();
                 }
                 Thread.Sleep(1500);
             }
@@ -123,6 +125,7 @@ namespace DataMigration.ViewModel
 
         public override void Cleanup()
         {
+            dmService.Model.GlobalEvents.Instance.PipeDisconnected -= Instance_PipeDisconnected;
             Stop();
             base.Cleanup();
         }
@@ -533,8 +536,9 @@ namespace DataMigration.ViewModel
                     Logger.Debug("Start send RecentDocs info, but GetRecentFilesInfo cmd not received!");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.LogError(LogHelper.Logger, "SendRootDrivesSelectedFilesInfo() Exception!!!!: {0}", ex.Message);
             }
         }
         /// <summary>

@@ -45,32 +45,39 @@ namespace dmService.Update
 
         public void CheckUpdateFromServerAndSave()
         {
-            // Runs on a pool thread; an exception thrown inside this callback is not caught here
-            // and ends the process.
+            // Runs on a pool thread; an exception inside this callback is logged here, so that it
+            // does not end the process.
             ThreadPool.QueueUserWorkItem((state) =>
             {
-                UpdateCheckResult checkResult = UpdateChecker.Instance.IsUpdationRequired();
-                if (checkResult == null || !checkResult.IsUpdationRequired)
-                    return;
-
-                Uri downloadUrl = new Uri(checkResult.UpdatePackageAddr);
-                string fileName = Path.GetFileName(downloadUrl.LocalPath);
-                string updateFileDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra\\MigrationAssistant\\Update");
-
-                if (!string.IsNullOrEmpty(updateFileDir) && !string.IsNullOrEmpty(fileName))
+                try
                 {
-                    string fileFullPath = Path.Combine(updateFileDir, fileName);
-                    // A package already saved under the same file name is not downloaded again.
-                    if (!MigrationTool.Transfer.Core.CoreLongPathHelper.Instance.FileExists(fileFullPath))
+                    UpdateCheckResult checkResult = UpdateChecker.Instance.IsUpdationRequired();
+                    if (checkResult == null || !checkResult.IsUpdationRequired)
+                        return;
+
+                    Uri downloadUrl = new Uri(checkResult.UpdatePackageAddr);
+                    string fileName = Path.GetFileName(downloadUrl.LocalPath);
+                    string updateFileDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra\\MigrationAssistant\\Update");
+
+                    if (!string.IsNullOrEmpty(updateFileDir) && !string.IsNullOrEmpty(fileName))
                     {
-                        DownloadUpdatePackage(checkResult.UpdatePackageAddr, fileFullPath);
+                        string fileFullPath = Path.Combine(updateFileDir, fileName);
+                        // A package already saved under the same file name is not downloaded again.
+                        if (!MigrationTool.Transfer.Core.CoreLongPathHelper.Instance.FileExists(fileFullPath))
+                        {
+                            DownloadUpdatePackage(checkResult.UpdatePackageAddr, fileFullPath);
+                        }
+                    }
+                    else
+                    {
+                        // Reached only when the URL path has no file name, for example an address
+                        // ending in a slash.
+                        throw new ArgumentNullException();
                     }
                 }
-                else
+                catch (Exception ex)
                 {
-                    // Reached only when the URL path has no file name, for example an address
-                    // ending in a slash.
-                    throw new ArgumentNullException();
+                    LogHelper.LogError(ex, "Update check and download failed");
                 }
             });
         }
@@ -121,7 +128,7 @@ namespace dmService.Update
             if (!MigrationTool.Transfer.Core.CoreLongPathHelper.Instance.FileExists(fileFullPath))
             {
                 // The handler is attached before the download starts so a fast completion is not
-                // missed; it detaches itself once it runs.
+                // missed; it detaches itself once it runs, and a failed download detaches it.
                 UpdateChecker.Instance.PackageDownloadSuccess += OnPackageDownloadSuccess;
                 DownloadUpdatePackage(downloadUrl, fileFullPath);
             }
@@ -193,6 +200,7 @@ namespace dmService.Update
             {
                 // download fail
                 updateInfo.SwitchToState(UpdateState.DownloadFail);
+                UpdateChecker.Instance.PackageDownloadSuccess -= OnPackageDownloadSuccess;
                 ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.UpdateDownloadStatus, updateInfo);
             }
         }
@@ -220,6 +228,7 @@ namespace dmService.Update
             UpdateChecker.Instance.PackageDownloadFailure += () =>
             {
                 updateInfo.SwitchToState(UpdateState.DownloadFail);
+                UpdateChecker.Instance.PackageDownloadSuccess -= OnPackageDownloadSuccess;
                 ServiceMain.namedPipeServerPort.SendMessage((int)FromServiceMessageType.UpdateDownloadStatus, updateInfo);
             };
         }

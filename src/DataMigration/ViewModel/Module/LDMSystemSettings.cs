@@ -103,7 +103,7 @@ namespace DataMigration.ViewModel.Module
         public override void Reset()
         {
             m_CoreItemInfos.Clear();
-          
+            m_AppliedSettingsCount = 0;
             Status = CoreItemStatus.None;
           
             base.Reset();
@@ -276,6 +276,7 @@ namespace DataMigration.ViewModel.Module
             {
                 LogHelper.LogError(LogHelper.Logger, "An error ocurr when applying settings old pc ready page: {0}",
                     e.Message);
+                OnTransferFinish();
             }
         }
 

@@ -76,7 +76,8 @@ namespace dmService.Pages.New
         public override void ShowPage()
         {
             // It subscribes before the null check, so the handler is attached even when the view
-            // model has the wrong type.
+            // model has the wrong type; a page shown again keeps one handler.
+            ViewModelLocator.NewPCTransferEx.PropertyChanged -= NewPCTransferEx_PropertyChanged;
             ViewModelLocator.NewPCTransferEx.PropertyChanged += NewPCTransferEx_PropertyChanged;
 
             NewPCTransferExViewModel viewModel = this.DataContext as NewPCTransferExViewModel;
@@ -95,7 +96,7 @@ namespace dmService.Pages.New
 
         public override void HidePage()
         {
-            // Only the hide path unsubscribes; closing the page leaves the handler attached.
+            // Closing the page leaves the handler attached until the page is hidden or shown again.
             ViewModelLocator.NewPCTransferEx.PropertyChanged -= NewPCTransferEx_PropertyChanged;
             base.HidePage();
         }
