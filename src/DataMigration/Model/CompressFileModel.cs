@@ -64,15 +64,7 @@ namespace DataMigration.Model
 
             //Read file content
             bytes = new byte[length];
-            int offset = 0;
-            while (offset < bytes.Length)
-            {
-                int read = zipStream.Read(bytes, offset, bytes.Length - offset);
-                if (read <= 0)
-                    break;
-                offset += read;
-            }
-            if (offset < length)
+            if (!ReadFully(zipStream, bytes))
             {
                 Logger.Error("DecompressFile: the archive ends inside {0}", sFileName);
                 return false;
