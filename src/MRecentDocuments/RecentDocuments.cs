@@ -94,7 +94,7 @@ namespace MRecentDocuments
             });
         }
 
-        public static DateTime GetLastWritenTime(CoreCategoryType category)
+        public static DateTime GetLastWriteTime(CoreCategoryType category)
         {
             string path = GetCategoryPath(category);
             return Directory.Exists(path) ? Directory.GetLastWriteTime(path) : DateTime.MinValue;

@@ -223,7 +223,7 @@ namespace dmService
                 case TransDataType.DATA_TRANSFER_KEY:
                     PublicData.Instance.CryptoKeyUpdated = false;
 
-                    CoreManager.Instance.SecureShareKey = SecureStringHelper.GetSecureStringFromPlaintring(args.ToString(), true, false);
+                    CoreManager.Instance.SecureShareKey = SecureStringHelper.GetSecureStringFromPlainString(args.ToString(), true, false);
 
                     Thread thread = new Thread(HandleIdData);
                     thread.IsBackground = true;
@@ -246,7 +246,7 @@ namespace dmService
                     break;
                 case TransDataType.DATA_DISCOVERY_KEY:
                     Logger.Debug("DMService receive new Pincode");
-                    CoreManager.Instance.SecureShareKeyForDiscovery = SecureStringHelper.GetSecureStringFromPlaintring(args.ToString(), true, false);
+                    CoreManager.Instance.SecureShareKeyForDiscovery = SecureStringHelper.GetSecureStringFromPlainString(args.ToString(), true, false);
                     break;
                 case TransDataType.PAGE_SHOW_HIDE:
                     if (args.ToString() == "PCRecognitionPage_Show")

@@ -845,7 +845,7 @@ namespace DataMigration.Model
                             FileCategoryInfo tempCategoryInfo = new FileCategoryInfo(item);
                             tempCategoryInfo.FileList = itemList;
 
-                            tempCategoryInfo.LastWriteTime = RecentDocuments.GetLastWritenTime(item);
+                            tempCategoryInfo.LastWriteTime = RecentDocuments.GetLastWriteTime(item);
 
                             // If Add throws, for example because the category already exists,
                             // nCount is not incremented. The total is then never reached and
@@ -888,7 +888,7 @@ namespace DataMigration.Model
                         FileCategoryInfo tempCategoryInfo = new FileCategoryInfo(item);
                         tempCategoryInfo.FileList = itemList;
 
-                        tempCategoryInfo.LastWriteTime = RecentDocuments.GetLastWritenTime(item);
+                        tempCategoryInfo.LastWriteTime = RecentDocuments.GetLastWriteTime(item);
 
                         m_files.Add(item, tempCategoryInfo);
                         if (++nCount == types.Count())

@@ -63,7 +63,7 @@ namespace DataMigration.Model
         public CoreCategoryType Category { get; set; }
 
         /// <summary>
-        /// The IDs of the files that failed, as CheckSuccessfull found them; until then the files' states.
+        /// The IDs of the files that failed, as CheckSuccessful found them; until then the files' states.
         /// </summary>
         public List<string> FailedFiles
         {
@@ -78,7 +78,7 @@ namespace DataMigration.Model
         /// <summary>
         /// Marks the group complete: which files failed is kept, whatever their states become later.
         /// </summary>
-        public void CheckSuccessfull()
+        public void CheckSuccessful()
         {
             failedFiles = null;
             failedFiles = FailedFiles;

@@ -259,7 +259,7 @@ namespace DataMigration.ViewModel
 
                 foreach (Module.LDMModule module in m_Modules)
                 {
-                    sum += module.Progresss;
+                    sum += module.Progress;
                 }
 
                 return sum;
@@ -573,7 +573,7 @@ namespace DataMigration.ViewModel
             long freeSpace = 0;
             foreach (var rootDriveInfo in driveInfoList)
             {
-                if (rootDriveInfo.DriverLetter == driveName)
+                if (rootDriveInfo.DriveLetter == driveName)
                 {
                     freeSpace = rootDriveInfo.TotalFreeSize;
                 }
@@ -1120,7 +1120,7 @@ namespace DataMigration.ViewModel
         public void OnTransferSessionFinish(TransferSession session)
         {
             // Mark each RecentFileTransferItem to compelte, so that btnResume can be shown.
-            RecentFilesMgr.RecentFiles.ToList().ForEach(item => item.CheckSuccessfull());
+            RecentFilesMgr.RecentFiles.ToList().ForEach(item => item.CheckSuccessful());
             // Every file item is forced to Finished after the per-item success check above has
             // run. The check must come first so it sees the real item states.
             SetTopItemsToFinishStatus();
@@ -1178,7 +1178,7 @@ namespace DataMigration.ViewModel
                             {
                                 DiskDrive2SizeMap[drive] = 0;
                             }
-                            var fileSize = item.GetNoneTransferedItemSize();
+                            var fileSize = item.GetNonTransferredItemSize();
                             DiskDrive2SizeMap[drive] += fileSize;
                             session.TotalSize += fileSize;
 

@@ -924,13 +924,13 @@ namespace DataMigration.ViewModel
         /// </summary>
         private long GetItemTotalSize(CoreItemInfo item)
         {
-            long totalSzie = 0;
+            long totalSize = 0;
             CoreDirectoryInfo directoryInfo = item as CoreDirectoryInfo;
             if (directoryInfo != null)
             {
                 foreach (CoreItemInfo subItem in directoryInfo.Children)
                 {
-                    totalSzie += GetItemTotalSize(subItem);
+                    totalSize += GetItemTotalSize(subItem);
                 }
             }
             else
@@ -938,10 +938,10 @@ namespace DataMigration.ViewModel
                 CoreFileInfo fileInfo = item as CoreFileInfo;
                 if (fileInfo != null)
                 {
-                    totalSzie = fileInfo.Length;
+                    totalSize = fileInfo.Length;
                 }
             }
-            return totalSzie;
+            return totalSize;
         }
 
         /// <summary>
@@ -976,7 +976,7 @@ namespace DataMigration.ViewModel
             return totalFileCount;
         }
 
-        private int GetBatteryLefttime()
+        private int GetBatteryLeftTime()
         {
             // Int32.MaxValue stands for "on AC power". Any other AC line status reports the API's
             // battery lifetime value as returned.
@@ -993,7 +993,7 @@ namespace DataMigration.ViewModel
         
         private void ProcessGetBatteryLeftTimeRequest()
         {
-            SendCmd((int)TransferCmd.Battery_Left_Time_Response, GetBatteryLefttime().ToString());
+            SendCmd((int)TransferCmd.Battery_Left_Time_Response, GetBatteryLeftTime().ToString());
         }
         private void ProcessDropboxInstallStatusRequest()
         {
@@ -1036,7 +1036,7 @@ namespace DataMigration.ViewModel
         /// </summary>
         private void ProcessTransferTotalSizeRequest(string param)
         {
-            long totalSzie = 0;
+            long totalSize = 0;
             long totalFileCount = 0;
             int batteryLeftTime = 0;
             
@@ -1045,12 +1045,12 @@ namespace DataMigration.ViewModel
 
             foreach (CoreItemInfo item in filesItems)
             {
-                totalSzie += GetItemTotalSize(item);
+                totalSize += GetItemTotalSize(item);
                 totalFileCount += GetItemTotalFileCount(item);
             }
-            batteryLeftTime = GetBatteryLefttime();
+            batteryLeftTime = GetBatteryLeftTime();
             // The reply format is "bytes|fileCount|batteryTime", for example "1048576|12|3600".
-            SendCmd((int)TransferCmd.Total_Size_Response, totalSzie.ToString() + "|" + totalFileCount.ToString() + "|" + batteryLeftTime);
+            SendCmd((int)TransferCmd.Total_Size_Response, totalSize.ToString() + "|" + totalFileCount.ToString() + "|" + batteryLeftTime);
 
         }
 

@@ -21,7 +21,7 @@ namespace DataMigration.ViewModel.Module
             m_Messenger = messenger;
         }
 
-        public int Progresss { get; set; }
+        public int Progress { get; set; }
 
         public int ItemCount { get; set; }
 
@@ -33,7 +33,7 @@ namespace DataMigration.ViewModel.Module
 
         public virtual void Reset()
         {
-            Progresss = 0;
+            Progress = 0;
             Finished = false;
             TransferFinished = false;
         }

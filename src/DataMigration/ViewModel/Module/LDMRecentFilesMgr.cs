@@ -88,12 +88,12 @@ namespace DataMigration.ViewModel.Module
         }
 
         /// <summary>
-        /// Progresss is the share of the files' bytes transferred, in percent.
+        /// Progress is the share of the files' bytes transferred, in percent.
         /// </summary>
         public override void OnItemBytesTransferredUpdated(CoreItemInfo coreItem, long size)
         {
             m_TransferredBytes += size;
-            Progresss = m_TotalBytes == 0 ? 100 : (int)(m_TransferredBytes * 100 / m_TotalBytes);
+            Progress = m_TotalBytes == 0 ? 100 : (int)(m_TransferredBytes * 100 / m_TotalBytes);
             m_Messenger.Send<LDMModule>(this, "Token_NewPCTransferViewModel_Progress");
         }
 
@@ -137,7 +137,7 @@ namespace DataMigration.ViewModel.Module
             }
             var drives = SpaceChecker.Instance.GetCurrDrivesInfo();
             var shortDrives = sizes.Values.GroupBy(size => size.Key)
-                .Where(drive => drives.Where(info => info.DriverLetter == drive.Key).Select(info => info.TotalFreeSize).FirstOrDefault() < drive.Sum(size => size.Value))
+                .Where(drive => drives.Where(info => info.DriveLetter == drive.Key).Select(info => info.TotalFreeSize).FirstOrDefault() < drive.Sum(size => size.Value))
                 .Select(drive => drive.Key).ToList();
             return shortDrives.Count == 0 ? "yes" : string.Join(",", shortDrives);
         }

@@ -231,7 +231,7 @@ namespace DataMigration.ViewModel.Module
             string path = Path.Combine(PublicData.Instance.ApplyFilePath, "settings.gz");
             if (CoreLongPathHelper.Instance.FileExists(path) && new CoreLongPathFileInfo(path).Length > 0)
             {
-                CoreLongPathHelper.Instance.DelectDir(Path.Combine(PublicData.Instance.ApplyFilePath, "settings\\"));
+                CoreLongPathHelper.Instance.DeleteDir(Path.Combine(PublicData.Instance.ApplyFilePath, "settings\\"));
 
                 CompressFileModel.DecompressToDirectory(path,
                     Path.Combine(PublicData.Instance.ApplyFilePath, "settings\\"), null);
@@ -245,7 +245,7 @@ namespace DataMigration.ViewModel.Module
 
             ApplySettings();
 
-            Progresss = ItemCount;
+            Progress = ItemCount;
             m_Messenger.Send<LDMModule>(this, "Token_NewPCTransferViewModel_Progress");
         }
 

@@ -110,7 +110,7 @@ namespace MigrationTool.Transfer.Core
             return new[] { this };
         }
 
-        public virtual long GetNoneTransferedItemSize()
+        public virtual long GetNonTransferredItemSize()
         {
             return Status == CoreItemStatus.Finished ? 0 : Length;
         }
@@ -177,9 +177,9 @@ namespace MigrationTool.Transfer.Core
             return Children == null || !Children.Any() ? base.IsAllSuccessful() : Children.All(child => child.IsAllSuccessful());
         }
 
-        public override long GetNoneTransferedItemSize()
+        public override long GetNonTransferredItemSize()
         {
-            return Children == null ? base.GetNoneTransferedItemSize() : Children.Sum(child => child.GetNoneTransferedItemSize());
+            return Children == null ? base.GetNonTransferredItemSize() : Children.Sum(child => child.GetNonTransferredItemSize());
         }
 
         public override IEnumerable<CoreItemInfo> Files()

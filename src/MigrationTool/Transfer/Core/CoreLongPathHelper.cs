@@ -60,7 +60,7 @@ namespace MigrationTool.Transfer.Core
             Directory.CreateDirectory(path);
         }
 
-        public void DelectDir(string path)
+        public void DeleteDir(string path)
         {
             if (Directory.Exists(path))
                 Directory.Delete(path, true);

@@ -11,7 +11,7 @@ namespace MigrationTool.Transfer.Helper
         /// <summary>
         /// The text as a SecureString, made read-only when readOnly is set; the text is trimmed first when trim is set.
         /// </summary>
-        public static SecureString GetSecureStringFromPlaintring(string plainText, bool readOnly, bool trim)
+        public static SecureString GetSecureStringFromPlainString(string plainText, bool readOnly, bool trim)
         {
             var secure = new SecureString();
             foreach (char c in trim ? plainText.Trim() : plainText)

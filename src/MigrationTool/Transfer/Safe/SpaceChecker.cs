@@ -9,7 +9,7 @@ namespace MigrationTool.Transfer.Safe
         /// <summary>
         /// The drive's root, as Path.GetPathRoot gives it ("/" for the root file system).
         /// </summary>
-        public string DriverLetter { get; set; }
+        public string DriveLetter { get; set; }
         public long TotalFreeSize { get; set; }
     }
 
@@ -28,7 +28,7 @@ namespace MigrationTool.Transfer.Safe
         public List<RootDriveInfo> GetCurrDrivesInfo()
         {
             return DriveInfo.GetDrives().Where(drive => drive.DriveType == DriveType.Fixed && drive.IsReady)
-                .Select(drive => new RootDriveInfo { DriverLetter = drive.RootDirectory.FullName, TotalFreeSize = drive.AvailableFreeSpace }).ToList();
+                .Select(drive => new RootDriveInfo { DriveLetter = drive.RootDirectory.FullName, TotalFreeSize = drive.AvailableFreeSpace }).ToList();
         }
     }
 }

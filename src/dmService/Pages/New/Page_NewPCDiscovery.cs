@@ -23,7 +23,7 @@ namespace dmService.Pages.New
         #region static property
 
         private static Page_NewPCDiscovery instance;
-        private bool isPageVisable;
+        private bool isPageVisible;
 
         /// <summary>
         /// The instance is checked once without the lock for speed and once inside it, so only one
@@ -59,7 +59,7 @@ namespace dmService.Pages.New
         public void Reset()
         {
             //remove property change handler
-            isPageVisable = false;
+            isPageVisible = false;
             if (DataContext is NewPCTransferExViewModel)
             {
                 ((NewPCTransferExViewModel)DataContext).PropertyChanged -=
@@ -89,7 +89,7 @@ namespace dmService.Pages.New
                 viewModel.CannotFindOldPC += DiscoverViewMode_CannotFindOldPC;
             }
 
-            isPageVisable = true;
+            isPageVisible = true;
             try
             {
                 // A fresh local device ID is created on every show, so each discovery round
@@ -133,7 +133,7 @@ namespace dmService.Pages.New
             // The list of peers found so far is cleared, so the next show starts with an empty
             // list.
             LANDiscovery.Instance.PeerIpListInfo = null;
-            isPageVisable = false;
+            isPageVisible = false;
         }
 
         #endregion
@@ -195,7 +195,7 @@ namespace dmService.Pages.New
                     {
                         // A new search starts only while the page is shown. A disconnect after
                         // HidePage only reports the status and does not search again.
-                        if (isPageVisable)
+                        if (isPageVisible)
                         {
                             // The ID is renewed before searching again, as in ShowPage.
                             CoreLocalDevice.Instance.ID = Guid.NewGuid().ToString("N");
