@@ -14,7 +14,7 @@ namespace dmService
         /// "Global\" prefix makes the single-instance check span all sessions.
         /// </summary>
         static Mutex mutex = null;
-        static ServiceMain s;
+        static ServiceMain service;
         static Semaphore exitSem = new Semaphore(0, 1);
         
 
@@ -34,21 +34,21 @@ namespace dmService
             LogHelper.Logger.Trace(@"AppVersion:{0}", str);
 
             // Start the service main .
-            s = new ServiceMain();
+            service = new ServiceMain();
             // For running in developer mode.
             if (Environment.UserInteractive)
             {
-                s.Start();
+                service.Start();
                 // Interactive runs block here until the semaphore is released; its maximum count
                 // of one allows a single release.
                 exitSem.WaitOne();
-                s.Stop();
+                service.Stop();
             }
             else
             {
                 // Only reached under the service control manager, which then drives start and
                 // stop.
-                ServiceBase.Run(new ServiceBase[] { s });
+                ServiceBase.Run(new ServiceBase[] { service });
             }
         }
     }

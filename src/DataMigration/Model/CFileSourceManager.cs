@@ -145,8 +145,7 @@ namespace DataMigration.Model
                 {
                     //According to https://docs.microsoft.com/zh-cn/dotnet/framework/migration-guide/mapping-of-exceptions-from-earlier-versions-of-the-.net-framework,
                     //the InvalidOperationException is no longer thrown when enumerating a dictionary and modifying the Dictionary.Value.
-                    var ToList = m_files.OrderBy((item) => item.Key).ToList();
-                    foreach (var x in ToList)
+                    foreach (var x in m_files.OrderBy((item) => item.Key).ToList())
                     {
                         // RecentItem is skipped here and emitted after all other categories, so
                         // its entries always come last in the array.

@@ -84,14 +84,14 @@ namespace DataMigration.ViewModel
                 // afterwards, "failed" is sent.
                 if (currentStatus == Evritra.DropboxAPI.DropboxAgent.DropboxInstallStatus.Installing.ToString())
                 {
-                    Process[] ojb = Process.GetProcessesByName("DropboxInstaller");
+                    Process[] installers = Process.GetProcessesByName("DropboxInstaller");
                     // The wait only applies when exactly one installer process is found. With
                     // none, or with several, polling simply carries on.
-                    if (ojb.Length == 1)
+                    if (installers.Length == 1)
                     {
                         while (!dropboxInstallStatusMonitor.CancellationPending)
                         {
-                            if (ojb[0].WaitForExit(800))//waiting for DropboxInstall process exit
+                            if (installers[0].WaitForExit(800))//waiting for DropboxInstall process exit
                             {
                                 if (Evritra.DropboxAPI.DropboxAgent.Instance.GetDropboxInstallStatus() == Evritra.DropboxAPI.DropboxAgent.DropboxInstallStatus.NotInstalledYet)
                                 {
@@ -103,7 +103,7 @@ namespace DataMigration.ViewModel
 
                         }
                     }
-                    foreach (var process in ojb)
+                    foreach (var process in installers)
                         process.Dispose();
                 }
                 Thread.Sleep(1500);
@@ -345,7 +345,7 @@ namespace DataMigration.ViewModel
         /// </summary>
         protected override void OnCmdReceived(CoreContext context, string messageid, int cmd, string param)
         {
-            ThreadPool.QueueUserWorkItem(statue =>
+            ThreadPool.QueueUserWorkItem(state =>
             {
                 CmdProcessor(context, messageid, cmd, param);
             });
@@ -717,8 +717,8 @@ namespace DataMigration.ViewModel
                 List<CoreItemInfo> settingsItems = new List<CoreItemInfo>();
                 List<CoreItemInfo> filesItems = new List<CoreItemInfo>();
 
-                bool bOnlySettings = false;
-                bool bOnlyFiles = false;
+                bool bHasSettings = false;
+                bool bHasFiles = false;
 
                 var context = CurrentContext;if (context == null)
                 {
@@ -749,7 +749,7 @@ namespace DataMigration.ViewModel
                 m_CaptureMgr.GetSystemSettingsInfo(ref settingsItems);
                 if (settingsItems.Count > 0)
                 {
-                    bOnlySettings = true;
+                    bHasSettings = true;
                 }                
                 //发送回收站文件
                 Logger.Debug("Start Transfer Recent Files");
@@ -758,26 +758,26 @@ namespace DataMigration.ViewModel
                 Logger.Debug("Start Transfer Recent Files, File count: {0}", filesItems.Count);
                 if (filesItems.Count > 0)
                 {
-                    bOnlyFiles = true;
+                    bHasFiles = true;
                 }
 
 
                 // The peer is told which mix it will receive ("both", "files" or "settings"). If
                 // neither files nor settings exist, nothing is sent or announced.
-                if (bOnlyFiles && bOnlySettings)
+                if (bHasFiles && bHasSettings)
                 {
                     SendCmd((int)TransferCmd.Both_Files_And_Settings, "both");
 
                     filesItems.AddRange(settingsItems);
                     SendFile(filesItems, sessionId);
                 }
-                else if (bOnlyFiles)
+                else if (bHasFiles)
                 {
                     SendCmd((int)TransferCmd.Both_Files_And_Settings, "files");
 
                     SendFile(filesItems, sessionId);
                 }
-                else if (bOnlySettings)
+                else if (bHasSettings)
                 {
                     SendCmd((int)TransferCmd.Both_Files_And_Settings, "settings");
 
@@ -981,11 +981,11 @@ namespace DataMigration.ViewModel
             // Int32.MaxValue stands for "on AC power". Any other AC line status reports the API's
             // battery lifetime value as returned.
             int batteryLifetime = Int32.MaxValue;
-            NativeAPI.SYSTEM_POWER_STATUS capacity = new NativeAPI.SYSTEM_POWER_STATUS();
-            NativeAPI.GetSystemPowerStatus(ref capacity);
-            if (capacity.ACLineStatus != 1)
+            NativeAPI.SYSTEM_POWER_STATUS powerStatus = new NativeAPI.SYSTEM_POWER_STATUS();
+            NativeAPI.GetSystemPowerStatus(ref powerStatus);
+            if (powerStatus.ACLineStatus != 1)
             {
-                batteryLifetime = capacity.BatteryLifeTime;
+                batteryLifetime = powerStatus.BatteryLifeTime;
             }
 
             return batteryLifetime;

@@ -154,7 +154,7 @@ namespace dmService.Update
         public void LaunchInstaller(string fullName)
         {
             string fileFullName = fullName;
-            ThreadPool.QueueUserWorkItem(Action =>
+            ThreadPool.QueueUserWorkItem(state =>
             {
                 // A fresh random folder under the temp path keeps each launch apart from earlier
                 // copies.
