@@ -29,9 +29,7 @@ namespace dmService
 
             // Start the logger.
             LogHelper.InitiateLogger(LogHelper.Logger, "MaService");
-            FileVersionInfo ai = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            string str = ai.FileVersion;
-            LogHelper.Logger.Trace(@"AppVersion:{0}", str);
+            LogHelper.Logger.Trace(@"AppVersion:{0}", FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion);
 
             // Start the service main .
             service = new ServiceMain();

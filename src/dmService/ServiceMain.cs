@@ -61,7 +61,7 @@ namespace dmService
         {
             InitializeComponent();
 
-            double interval = Convert.ToDouble(updateCheckIntervalInHours * 3600 * 1000);
+            double interval = updateCheckIntervalInHours * 3600 * 1000;
             updateCheckTimer = new System.Timers.Timer(interval);
         }
 
@@ -446,9 +446,9 @@ namespace dmService
                             string[] segArgs = argsStr.Split('|');
                             if (segArgs != null && segArgs.Length == 3)
                             {
-                                PublicData.Instance.RecentFilesChosenInFastMigration = !string.IsNullOrEmpty(segArgs[0]) && segArgs[0] == "yes" ? true : false;
-                                PublicData.Instance.SystemFolderFilesChosenInFastMigration = !string.IsNullOrEmpty(segArgs[1]) && segArgs[1] == "yes" ? true : false;
-                                PublicData.CheckedSetting = !string.IsNullOrEmpty(segArgs[2]) && segArgs[2] == "yes" ? true : false;
+                                PublicData.Instance.RecentFilesChosenInFastMigration = !string.IsNullOrEmpty(segArgs[0]) && segArgs[0] == "yes";
+                                PublicData.Instance.SystemFolderFilesChosenInFastMigration = !string.IsNullOrEmpty(segArgs[1]) && segArgs[1] == "yes";
+                                PublicData.CheckedSetting = !string.IsNullOrEmpty(segArgs[2]) && segArgs[2] == "yes";
                                 Logger.Info("ServiceMain.NamedPipeServerPort_callbackToService: RecentFiles[{0}], SystemFolderFiles[{1}], SystemSettings[{2}]",
                                     PublicData.Instance.RecentFilesChosenInFastMigration, PublicData.Instance.SystemFolderFilesChosenInFastMigration, PublicData.CheckedSetting);
                                 Page_NewPCScanPage.Instance.SendFastMigrationChosen(argsStr);
@@ -560,8 +560,7 @@ namespace dmService
 
         private void HandleIdData(object obj)
         {
-            DataMigration.MigrationManagerCaller caller1 = DataMigration.MigrationManagerCaller.Instance();
-            caller1.Init("LDM_9D1C1645-88B4-4961-89E6-438D4915DD97");
+            DataMigration.MigrationManagerCaller.Instance().Init("LDM_9D1C1645-88B4-4961-89E6-438D4915DD97");
         }
 
         void Init()

@@ -179,14 +179,9 @@ namespace DataMigration.ViewModel
         /// </summary>
         private void DropboxInstallStatusMonitor_DoWork(object sender, DoWorkEventArgs e)
         {
-            string _lastPhase = string.Empty;
             while (!dropboxInstallStatusMonitor.CancellationPending)
             {
                 string currPhase = DropboxAgent.Instance.GetDropboxInstallStatus().ToString();
-                if (currPhase != _lastPhase)
-                {
-                    _lastPhase = currPhase;
-                }
                 if (currPhase == DropboxAgent.DropboxInstallStatus.Finished.ToString())
                 {
                     break;
@@ -201,7 +196,7 @@ namespace DataMigration.ViewModel
                     Process[] processes = Process.GetProcessesByName("DropboxInstaller");
                     // The wait for exit is used only when exactly one installer process is found.
                     // Otherwise the outer loop keeps polling.
-                    if ((processes.Length == 1))
+                    if (processes.Length == 1)
                     {
                         while (!dropboxInstallStatusMonitor.CancellationPending)
                         {
@@ -589,7 +584,7 @@ namespace DataMigration.ViewModel
         {
             bool hasEnoughSpaceForRecover = true;
 
-            var localDriveInfoList = (IEnumerable<RootDriveInfo>)SpaceChecker.Instance.GetCurrDrivesInfo();
+            var localDriveInfoList = SpaceChecker.Instance.GetCurrDrivesInfo();
             foreach (var keyValue in DiskDrive2SizeMap)
             {
                 if (GetDriveFreeSpace(localDriveInfoList, keyValue.Key) < keyValue.Value)
@@ -728,7 +723,7 @@ namespace DataMigration.ViewModel
         void FireStartDownloadEvent(string args)
         {
             var context = CurrentContext;
-            List<string> occupiedFiles = JsonHelper.FromJson<List<string>>(args.ToString());
+            List<string> occupiedFiles = JsonHelper.FromJson<List<string>>(args);
             if(context != null)
             {                
                 // Element 0 is the session ID that OnItemListReceived put in front of the file
@@ -910,8 +905,7 @@ namespace DataMigration.ViewModel
                     return;
                 case (Int32)TransferCmd.ListFilesForCustomization:
                     {
-                        var msg = MessengerInstance;
-                        if (msg != null)
+                        if (MessengerInstance != null)
                         {
                             MessengerInstance.Send<string>(string.Empty, "Token_NewPCTransferViewModel_FastMigrationChosenResponse");
                         }

@@ -720,7 +720,8 @@ namespace DataMigration.ViewModel
                 bool bHasSettings = false;
                 bool bHasFiles = false;
 
-                var context = CurrentContext;if (context == null)
+                var context = CurrentContext;
+                if (context == null)
                 {
                     LogHelper.Logger.Debug("context no found");
                     return;
@@ -805,7 +806,6 @@ namespace DataMigration.ViewModel
         private void GetFilesAndDirsBySettingsType(SettingsType settingsType , string CaptureFilePath,
             ref List<string> files ,ref List<string> folders )
         {
-            var setting = settingsType;
             // Each SettingsType flag maps to fixed capture file names. Wallpaper also includes its
             // folder.
             if (0 < (int)(settingsType & SettingsType.Wallpaper))
@@ -813,19 +813,19 @@ namespace DataMigration.ViewModel
                 files.Add(CaptureFilePath + @"\wallpaper.xml");
                 folders.Add(CaptureFilePath + @"\wallpaper");
             }
-            if (0 < (int)(setting & SettingsType.Accessibility))
+            if (0 < (int)(settingsType & SettingsType.Accessibility))
             {
                 files.Add(CaptureFilePath + @"\accessibility.xml");
             }
-            if (0 < (int)(setting & SettingsType.TimeZone))
+            if (0 < (int)(settingsType & SettingsType.TimeZone))
             {
                 files.Add(CaptureFilePath + @"\TimeZone.xml");
             }
-            if (0 < (int)(setting & SettingsType.MappedDrivers))
+            if (0 < (int)(settingsType & SettingsType.MappedDrivers))
             {
                 files.Add(CaptureFilePath + @"\mappeddrivers.xml");
             }
-            if (0 < (int)(setting & SettingsType.MousePreferences))
+            if (0 < (int)(settingsType & SettingsType.MousePreferences))
             {
                 files.Add(CaptureFilePath + @"\mouse.xml");
             }
@@ -1308,11 +1308,11 @@ namespace DataMigration.ViewModel
                     StartTransfer(param);
                     break;
                 case TransferCmd.Transfer_Data_End:
-                    PageProgress = (PageProgressStatus.CaptureFinished);
+                    PageProgress = PageProgressStatus.CaptureFinished;
                     OutGoingCompressionHelper.Clean();
                     break;
                 case TransferCmd.Transfer_Data_Ending:
-                    PageProgress = (PageProgressStatus.Capturing);
+                    PageProgress = PageProgressStatus.Capturing;
                     break;
                 case TransferCmd.File_List_Request:
                     ProcessFileListRequest(param);

@@ -153,7 +153,6 @@ namespace dmService.Update
 
         public void LaunchInstaller(string fullName)
         {
-            string fileFullName = fullName;
             ThreadPool.QueueUserWorkItem(state =>
             {
                 // A fresh random folder under the temp path keeps each launch apart from earlier
@@ -163,12 +162,12 @@ namespace dmService.Update
 
                 // Only a backslash is treated as the separator, so a path with no backslash keeps
                 // its whole name, because index -1 plus one is zero.
-                int index = fileFullName.LastIndexOf("\\");
-                string fileName = fileFullName.Substring(index + 1);
+                int index = fullName.LastIndexOf("\\");
+                string fileName = fullName.Substring(index + 1);
                 string filePath = Path.Combine(fileDir, fileName);
 
                 //Copy to temporary directory.
-                MigrationTool.Transfer.Core.CoreLongPathHelper.Instance.CopyTheFile(fileFullName, filePath);
+                MigrationTool.Transfer.Core.CoreLongPathHelper.Instance.CopyTheFile(fullName, filePath);
 
                 // The signature is checked on the temp copy, which is the file actually started,
                 // not on the source.

@@ -12,7 +12,7 @@ namespace DataMigration.Utilities.Helper
         {
             return NetworkInterface.GetAllNetworkInterfaces()
                 .Where(adapter => adapter.GetIPProperties().UnicastAddresses.Any(address => address.Address.ToString() == localIP))
-                .Select(adapter => (double)adapter.Speed).FirstOrDefault();
+                .Select(adapter => adapter.Speed).FirstOrDefault();
         }
     }
 }

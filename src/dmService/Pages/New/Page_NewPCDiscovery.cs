@@ -236,14 +236,6 @@ namespace dmService.Pages.New
 
         private void PCInfoEvent(string obj)
         {
-            string[] pcInfoArray = obj.ToString().Split('|');
-            // A reply with fewer than three fields is still sent to the user interface unchanged.
-            if (pcInfoArray.Length >= 3)
-            {
-                string userName = pcInfoArray[0];
-                string model = pcInfoArray[1];
-                string version = pcInfoArray[2].Trim();
-            }
             /* Send PCInfo to UI
              * Format: Username|MachineModel|OSVersion
              */
@@ -308,8 +300,7 @@ namespace dmService.Pages.New
             }
             else
             {
-                var lastsession = PublicData.Instance.LastBackupSession;
-                BackupSessionHelper.DropSession(lastsession);
+                BackupSessionHelper.DropSession(PublicData.Instance.LastBackupSession);
             }
         }
 

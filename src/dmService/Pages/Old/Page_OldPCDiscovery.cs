@@ -50,8 +50,6 @@ namespace dmService.Pages.Old
         public Page_OldPCDiscovery()
         {
             this.DataContext = ViewModelLocator.OldPCTransfer;
-
-            OldPCTransferViewModel _transferViewModel = this.DataContext as OldPCTransferViewModel;
         }
         #endregion
 

@@ -44,8 +44,6 @@ namespace dmService.Pages.Old
         public Page_OldPCReady()
         {
             this.DataContext = ViewModelLocator.OldPCTransfer;
-
-            OldPCTransferViewModel _transferViewModel = this.DataContext as OldPCTransferViewModel;
         }
         #endregion
 
