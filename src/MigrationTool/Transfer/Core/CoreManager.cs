@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security;
 using System.Threading;
+using DataMigration.Model;
 using MigrationTool.Transfer.Channels;
 using MigrationTool.Transfer.Helper;
 using Newtonsoft.Json.Linq;
@@ -160,8 +161,7 @@ namespace MigrationTool.Transfer.Core
             {
                 lock (this)
                 {
-                    string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                        "Evritra", "MigrationAssistant", "Migration", "device.sn");
+                    string path = Path.Combine(PublicData.Instance.PCMProgramDataPath, "device.sn");
                     if (!File.Exists(path))
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(path));
